@@ -1,0 +1,574 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+using System.Windows.Media;
+using System.Windows.Threading;
+
+namespace CopyTradeMonitor
+{
+    public partial class MainWindow : Window
+    {
+        // トレイのアイコン・文言と、注意／異常になったときの通知を今の状態に合わせる
+        private void UpdateTray(string level, string summary)
+        {
+            if (_tray == null) return;
+            if (level != _trayLevel)
+            {
+                _trayLevel = level;
+                using (System.Drawing.Bitmap bmp = MakeIcon(level == "paused" ? "unknown" : level))
+                {
+                    IntPtr hicon = bmp.GetHicon();
+                    System.Drawing.Icon oldIcon = _tray.Icon;
+                    IntPtr oldHicon = _trayHicon;
+                    _tray.Icon = System.Drawing.Icon.FromHandle(hicon);
+                    _trayHicon = hicon;
+                    _tray.Text = AppTitle + " - " + LevelText(level);
+                    Icon = ToImageSource(bmp);
+                    if (oldIcon != null) oldIcon.Dispose();
+                    if (oldHicon != IntPtr.Zero) DestroyIcon(oldHicon);
+                }
+            }
+
+            bool alert = level == "warn" || level == "critical";
+            if (!alert) { _lastBalloonLevel = ""; return; }
+            if (level == _lastBalloonLevel) return;
+            // 異常から注意へ下がっただけのときは知らせない
+            if (_lastBalloonLevel == "critical" && level == "warn") { _lastBalloonLevel = level; return; }
+            _lastBalloonLevel = level;
+
+            string mode = _mon.Config.tray_notify;
+            if (mode == "off") return;
+            string title = AppTitle + "：" + LevelText(level);
+            string body = (summary.Length > 0 ? summary + "\n" : "") + "画面を開いて「どうすれば」を確認してください。";
+            try
+            {
+                if (mode == "sound" || !ShowSilentBalloon(title, body, level == "critical"))
+                    _tray.ShowBalloonTip(8000, title, body,
+                        level == "critical" ? System.Windows.Forms.ToolTipIcon.Error : System.Windows.Forms.ToolTipIcon.Warning);
+            }
+            catch (Exception) { }
+        }
+
+        // 音を鳴らさない通知を出す。出せなかったときは false（呼び出し側が通常の通知に切り替える）
+        private bool ShowSilentBalloon(string title, string body, bool error)
+        {
+            const int NIM_MODIFY = 1;
+            const int NIF_INFO = 0x10;
+            const int NIIF_WARNING = 2;
+            const int NIIF_ERROR = 3;
+            const int NIIF_NOSOUND = 0x10;
+            try
+            {
+                var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+                System.Reflection.FieldInfo windowField = typeof(System.Windows.Forms.NotifyIcon).GetField("window", flags);
+                System.Reflection.FieldInfo idField = typeof(System.Windows.Forms.NotifyIcon).GetField("id", flags);
+                if (windowField == null || idField == null) return false;
+                var nw = windowField.GetValue(_tray) as System.Windows.Forms.NativeWindow;
+                if (nw == null || nw.Handle == IntPtr.Zero) return false;
+
+                var data = default(NOTIFYICONDATA);
+                data.cbSize = Marshal.SizeOf(typeof(NOTIFYICONDATA));
+                data.hWnd = nw.Handle;
+                data.uID = (int)idField.GetValue(_tray);
+                data.uFlags = NIF_INFO;
+                data.szInfoTitle = title.Length > 63 ? title.Substring(0, 63) : title;
+                data.szInfo = body.Length > 255 ? body.Substring(0, 255) : body;
+                data.uTimeoutOrVersion = 8000;
+                data.dwInfoFlags = (error ? NIIF_ERROR : NIIF_WARNING) | NIIF_NOSOUND;
+                return Shell_NotifyIcon(NIM_MODIFY, ref data);
+            }
+            catch (Exception) { return false; }
+        }
+
+        public void ShowFromTray()
+        {
+            Show();
+            if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
+            Activate();
+            Topmost = true;
+            Topmost = false;
+        }
+
+        protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+        {
+            if (!_quitting)
+            {
+                e.Cancel = true;
+                Quit();
+                return;
+            }
+            base.OnClosing(e);
+        }
+
+        private static string LevelText(string level)
+        {
+            switch (level)
+            {
+                case "ok": return "すべて正常";
+                case "warn": return "注意あり";
+                case "critical": return "異常あり";
+                case "paused": return "監視停止中";
+                default: return "マスター未検出";
+            }
+        }
+
+        private void ToggleMonitor()
+        {
+            if (_mon.Paused) _mon.Resume();
+            else _mon.Pause();
+            Refresh();
+        }
+
+        private void ConfirmQuit()
+        {
+            if (_modal) return;
+            _modal = true;
+            bool ok;
+            try
+            {
+                ok = MessageBox.Show(this, "監視を終了します。終了中は異常を検知できません。よろしいですか？", AppTitle,
+                                     MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK;
+            }
+            finally { _modal = false; }
+            if (ok) Quit();
+        }
+
+        public void Quit()
+        {
+            QuitCore(false, null);
+        }
+
+        // 終了処理。Windows の終了・ログオフ時は待ち時間を短くして記録を先に書き出す
+        private void QuitCore(bool sessionEnding, string session)
+        {
+            if (_quitting) return;
+            _quitting = true;
+            _timer.Stop();
+            SaveWindowPrefs();
+            if (_tray != null)
+            {
+                _tray.Visible = false;
+                _tray.Dispose();
+                _tray = null;
+            }
+            if (_trayHicon != IntPtr.Zero)
+            {
+                DestroyIcon(_trayHicon);
+                _trayHicon = IntPtr.Zero;
+            }
+            try { Hide(); } catch (Exception) { }
+            if (sessionEnding)
+            {
+                try { RecordWriter.Flush(); } catch (Exception) { }
+            }
+
+            var done = new ManualResetEvent(false);
+            var stopper = new Thread(delegate()
+            {
+                try { _mon.Stop(session); } catch (Exception) { }
+                done.Set();
+            });
+            stopper.IsBackground = true;
+            stopper.Name = "quit";
+            stopper.Start();
+
+            if (sessionEnding)
+            {
+                done.WaitOne(2000);
+                try { RecordWriter.Flush(); } catch (Exception) { }
+                ShutdownApp();
+                return;
+            }
+
+            // 画面のスレッドを止めずに、監視の停止を最大 6.5 秒まで待つ
+            DateTime t0 = DateTime.Now;
+            var poll = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
+            poll.Tick += delegate(object s, EventArgs e)
+            {
+                if (!done.WaitOne(0) && (DateTime.Now - t0).TotalMilliseconds < 6500) return;
+                poll.Stop();
+                ShutdownApp();
+            };
+            poll.Start();
+        }
+
+        private static void ShutdownApp()
+        {
+            Application app = Application.Current;
+            if (app != null)
+            {
+                app.Shutdown();
+                return;
+            }
+            Dispatcher.CurrentDispatcher.InvokeShutdown();
+        }
+
+        private static readonly Brush BgBrush = Br("#F3F5F8");
+        private static readonly Brush CardBrush = Brushes.White;
+        private static readonly Brush InkBrush = Br("#1F2937");
+        private static readonly Brush MutedBrush = Br("#6B7280");
+        private static readonly Brush LineBrush = Br("#E5E7EB");
+        private static readonly Brush HeaderBrush = Br("#111827");
+
+        private static readonly Dictionary<string, Brush> LevelBrush = new Dictionary<string, Brush>
+        {
+            {"ok", Br("#16A34A")}, {"warn", Br("#F59E0B")}, {"critical", Br("#DC2626")},
+            {"unknown", Br("#9CA3AF")}, {"info", Br("#2563EB")},
+        };
+        private static readonly Dictionary<string, Brush> LevelBg = new Dictionary<string, Brush>
+        {
+            {"ok", Br("#ECFDF5")}, {"warn", Br("#FFFBEB")}, {"critical", Br("#FEF2F2")},
+            {"info", Brushes.Transparent}, {"unknown", Brushes.Transparent},
+        };
+
+        private static readonly int[] ComparePeriods = new[] { 1, 3, 7, 30 };
+        private static readonly double[] DelayEdges =
+            { 0, 50, 100, 150, 200, 250, 300, 400, 500, 750, 1000, 2000, 5000 };
+
+        // 見やすさのため、通信測定を使う画面の1件分カードは枠と背景を淡く色分けする（v2.41）
+        private static readonly Brush WarnTextBrush = Br("#B45309");       // 注意色の文字（黄は白地で読みにくい）
+        private static readonly Brush CardBgOk = Br("#F0FDF4");
+        private static readonly Brush CardBgWarn = Br("#FFFBEB");
+        private static readonly Brush CardBgCrit = Br("#FEF2F2");
+        private static readonly Brush CardLineOk = Br("#86EFAC");
+        private static readonly Brush CardLineWarn = Br("#FCD34D");
+        private static readonly Brush CardLineCrit = Br("#FCA5A5");
+
+        // ----- 設定ダイアログ -----
+
+        // 口座の別名を付ける小さなダイアログ
+        private class NickDialog : Window
+        {
+            public string Result = "";
+            private readonly TextBox _tb;
+            public NickDialog(Window owner, string account, string current)
+            {
+                Owner = owner;
+                Title = "口座 " + account + " に名前を付ける";
+                WindowStartupLocation = WindowStartupLocation.CenterOwner;
+                ResizeMode = ResizeMode.NoResize;
+                SizeToContent = SizeToContent.WidthAndHeight;
+                Background = BgBrush;
+                FontFamily = owner.FontFamily;
+                FontSize = 13;
+                ShowInTaskbar = false;
+                var sp = new StackPanel { Margin = new Thickness(18, 14, 18, 14), Width = 360 };
+                sp.Children.Add(new TextBlock
+                {
+                    Text = "画面に出す名前（例：XM デモ、本番 Titan）。空にすると口座番号だけに戻ります。",
+                    Foreground = MutedBrush, FontSize = 12, TextWrapping = TextWrapping.Wrap,
+                    Margin = new Thickness(0, 0, 0, 8)
+                });
+                _tb = new TextBox { Text = current, Padding = new Thickness(6, 5, 6, 5),
+                                    BorderBrush = Br("#D1D5DB"), MaxLength = 40 };
+                sp.Children.Add(_tb);
+                var btns = new StackPanel { Orientation = Orientation.Horizontal,
+                                            HorizontalAlignment = HorizontalAlignment.Right,
+                                            Margin = new Thickness(0, 12, 0, 0) };
+                var ok = new Button { Content = "決定", IsDefault = true, Padding = new Thickness(16, 5, 16, 5),
+                                      Background = HeaderBrush, Foreground = Brushes.White, BorderBrush = HeaderBrush };
+                ok.Click += (s, e) => { Result = _tb.Text.Trim(); DialogResult = true; };
+                var ng = new Button { Content = "やめる", IsCancel = true, Padding = new Thickness(16, 5, 16, 5),
+                                      Margin = new Thickness(8, 0, 0, 0), Background = Brushes.White,
+                                      BorderBrush = Br("#D1D5DB") };
+                btns.Children.Add(ok); btns.Children.Add(ng);
+                sp.Children.Add(btns);
+                Content = sp;
+                Loaded += (s, e) => { _tb.Focus(); _tb.SelectAll(); };
+            }
+        }
+
+        public class HistoryRow
+        {
+            public string OpenText { get; set; }
+            public string CloseText { get; set; }
+            public string HoldText { get; set; }
+            public string Symbol { get; set; }
+            public string Side { get; set; }
+            public string Master { get; set; }
+            public string Slave { get; set; }
+            public string Lots { get; set; }
+            public string Prices { get; set; }
+            public string ClosePrices { get; set; }
+            public string OpenDiff { get; set; }
+            public Brush OpenDiffBrush { get; set; }
+            public string CloseDiff { get; set; }
+            public Brush CloseDiffBrush { get; set; }
+            public string ProfitText { get; set; }
+            public Brush ProfitBrush { get; set; }
+            public string MProfitText { get; set; }
+            public Brush MProfitBrush { get; set; }
+            public string State { get; set; }
+            public Brush StateBrush { get; set; }
+            public string Note { get; set; }
+        }
+
+        // 通貨別に分けて集計するためのごく小さな集計役
+        private class MoneySum
+        {
+            private readonly List<string> _order = new List<string>();
+            private readonly Dictionary<string, double> _sum = new Dictionary<string, double>();
+            public void Add(double v, string currency)
+            {
+                string c = currency ?? "";
+                if (!_sum.ContainsKey(c)) { _sum[c] = 0; _order.Add(c); }
+                _sum[c] = _sum[c] + v;
+            }
+            public string Text()
+            {
+                if (_order.Count == 0) return "0";
+                var parts = new List<string>();
+                foreach (string c in _order) parts.Add(MoneyText(_sum[c], c));
+                return string.Join("／", parts.ToArray());
+            }
+        }
+
+        public class CompareViewRow
+        {
+            public string OpenText { get; set; }
+            public string Symbol { get; set; }
+            public string Side { get; set; }
+            public string Accounts { get; set; }
+            public string Lots { get; set; }
+            public string OpenPrices { get; set; }
+            public string OpenAdv { get; set; }
+            public Brush OpenAdvBrush { get; set; }
+            public string OpenDelay { get; set; }
+            public string CloseText { get; set; }
+            public string ClosePrices { get; set; }
+            public string CloseAdv { get; set; }
+            public Brush CloseAdvBrush { get; set; }
+            public string CloseDelay { get; set; }
+            public string Moves { get; set; }
+            public string MoveDiff { get; set; }
+            public Brush MoveDiffBrush { get; set; }
+            public string State { get; set; }
+            public Brush StateBrush { get; set; }
+        }
+
+        private class LevelBrushConverter : IValueConverter
+        {
+            public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+            {
+                if (!(value is Level)) return MutedBrush;
+                switch ((Level)value)
+                {
+                    case Level.Critical: return LevelBrush["critical"];
+                    case Level.Warn: return LevelBrush["warn"];
+                    case Level.Ok: return LevelBrush["ok"];
+                    default: return Br("#94A3B8");
+                }
+            }
+            public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+            {
+                throw new NotSupportedException();
+            }
+        }
+
+        public class PairRow
+        {
+            public string No { get; set; }
+            public string MAccount { get; set; }
+            public string MSymbol { get; set; }
+            public string MSide { get; set; }
+            public string MLots { get; set; }
+            public string MPrice { get; set; }
+            public string Arrow { get; set; }
+            public string SAccount { get; set; }
+            public string SMagic { get; set; }
+            public string SSymbol { get; set; }
+            public string SSide { get; set; }
+            public string SLots { get; set; }
+            public string SPrice { get; set; }
+            public string State { get; set; }
+            public Brush StateBrush { get; set; }
+            public string Note { get; set; }
+        }
+
+        public class AccountRow : System.ComponentModel.INotifyPropertyChanged
+        {
+            private static readonly System.Reflection.PropertyInfo[] CopyProps =
+                Array.FindAll(typeof(AccountRow).GetProperties(),
+                              delegate(System.Reflection.PropertyInfo p) { return p.CanRead && p.CanWrite; });
+            public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+            public void CopyFrom(AccountRow o)
+            {
+                // 同じ行の中身だけを差し替える
+                foreach (System.Reflection.PropertyInfo p in CopyProps)
+                    p.SetValue(this, p.GetValue(o, null), null);
+                var h = PropertyChanged; if (h != null) h(this, new System.ComponentModel.PropertyChangedEventArgs(string.Empty));
+            }
+            public string RowKey
+            {
+                get { return (IsMaster ? "M:" : "S:") + (Master ?? "") + "|" + (Slave ?? "") + "|" + (Magic ?? ""); }
+            }
+            public string No { get; set; }
+            public string Master { get; set; }
+            public string Slave { get; set; }
+            public string Magic { get; set; }
+            public string Platform { get; set; }
+            public string StateJp { get; set; }
+            public string PosText { get; set; }
+            public string PlText { get; set; }
+            public Brush PlBrush { get; set; }
+            public string RealizedText { get; set; }
+            public string FloatingText { get; set; }
+            public string CntOpen { get; set; }
+            public string CntClose { get; set; }
+            public string CntSkip { get; set; }
+            public string CntError { get; set; }
+            public string LagText { get; set; }
+            public string Version { get; set; }
+            public string Note { get; set; }
+            public string Level { get; set; }
+            public string Nick { get; set; }       // 口座の別名（設定で付ける）
+            public Brush StateBrush { get; set; }
+            public string Account { get; set; }   // ラベルを付ける窓と合わせる印（いま見えている口座）
+            public bool IsMaster { get; set; }
+            public bool CanRemove { get; set; }
+            public string Hint { get; set; }         // いま止まっている理由／次の手（状態の下に小さく出す・v2.43）
+            public string Screen { get; set; }       // 動作確認の表示（v2.44）
+            public Brush ScreenBrush { get; set; }
+            public bool ScreenShown { get; set; }
+            public string CpuText { get; set; }      // PCの使い過ぎ見張り（v2.44）
+            public string MemText { get; set; }
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct NOTIFYICONDATA
+        {
+            public int cbSize;
+            public IntPtr hWnd;
+            public int uID;
+            public int uFlags;
+            public int uCallbackMessage;
+            public IntPtr hIcon;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+            public string szTip;
+            public int dwState;
+            public int dwStateMask;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
+            public string szInfo;
+            public int uTimeoutOrVersion;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)]
+            public string szInfoTitle;
+            public int dwInfoFlags;
+            public Guid guidItem;
+            public IntPtr hBalloonIcon;
+        }
+    }
+
+    public static class Program
+    {
+        private static Monitor _mon;
+
+        [STAThread]
+        public static int Main(string[] args)
+        {
+            string inst = Environment.GetEnvironmentVariable("MONITOR_INSTANCE");
+            if (string.IsNullOrEmpty(inst)) inst = "CopyTradeMonitor";
+            bool createdNew;
+            var mutex = new Mutex(true, "Local\\" + inst, out createdNew);
+            var showSignal = new EventWaitHandle(false, EventResetMode.AutoReset, "Local\\" + inst + "_Show");
+            if (!createdNew)
+            {
+                showSignal.Set();   // すでに起動中の窓に「前に出て」と伝えてすぐ終わる
+                return 1;
+            }
+            // ここより後は「監視エージェント起動中」の名前を掴んでいる（多重起動を防ぐ）。
+            // 未処理の例外でプロセスが消える前に、理由を「記録」フォルダへ書き残しておく（v2.41）。
+            AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(OnUnhandled);
+            // Windows と一緒に起動する（タスクスケジューラ）場合は --autostart が付けて渡す。起動回数の記録に使う
+            foreach (string a in args ?? new string[0])
+                if (string.Equals(a, "--autostart", StringComparison.OrdinalIgnoreCase)) Monitor.AutoStarted = true;
+            Monitor mon;
+            try { mon = new Monitor(); }
+            catch (Exception e)
+            {
+                WriteCrashFile(e);                // ウィンドウを作る前に落ちた場合もファイルに残す
+                try { MessageBox.Show("監視エージェントを起動できませんでした。\n\n" + e.GetType().Name + ": " + e.Message +
+                        "\n\n詳しくは「記録」フォルダの crash_日時.txt を見てください。",
+                        "コピートレードEA監視エージェント", MessageBoxButton.OK, MessageBoxImage.Error); } catch (Exception) { }
+                return 2;
+            }
+            _mon = mon;
+
+            var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+            var win = new MainWindow(mon);
+            app.MainWindow = win;
+            app.DispatcherUnhandledException += delegate(object s, DispatcherUnhandledExceptionEventArgs e)
+            {
+                mon.Log("未処理の例外: " + e.Exception);
+                e.Handled = true;                  // 例外で監視を止めない
+            };
+
+            // 2つ目の起動から「前に出て」と知らせてくる信号を受け取る。
+            // 受け取りは別のスレッドで待つので、UIへの反映は Dispatcher に任せて画面に触るスレッドを守る。
+            var listener = new Thread(delegate()
+            {
+                while (true)
+                {
+                    showSignal.WaitOne();
+                    win.Dispatcher.BeginInvoke((Action)win.ShowFromTray);
+                }
+            });
+            listener.IsBackground = true;
+            listener.Name = "show-signal";
+            listener.Start();
+
+            mon.Start();
+            // 開発者の動作確認用：GUIプロセスだけ隠して起動し、トレイ常駐の経路を再現する（未設定なら通常どおり表示）
+            if (Environment.GetEnvironmentVariable("MONITOR_START_HIDDEN") == "1") win.Hide();
+            else win.Show();
+            int code = app.Run();
+            GC.KeepAlive(mutex);
+            return code;
+        }
+
+        // 画面を作る前・操作のスレッド（Main＝STAThread）で拾い漏らした致命的な例外でも、
+        // プロセスは落ちるが理由がファイルに残るようにする（記録ログへは書けないときもあるので直接ファイルにも書く）。
+        private static void OnUnhandled(object sender, UnhandledExceptionEventArgs e)
+        {
+            Exception ex = e.ExceptionObject as Exception;
+            string text = ex != null ? ex.ToString() : (e.ExceptionObject != null ? e.ExceptionObject.ToString() : "(不明)");
+            Monitor m = _mon;
+            try { if (m != null) m.Log("致命的な例外（監視エージェントは終了します）: " + text.Replace("\r\n", " / ").Replace("\n", " / ")); }
+            catch (Exception) { }
+            WriteCrashFile(ex, text);
+            try { RecordWriter.Flush(); } catch (Exception) { }
+        }
+
+        private static void WriteCrashFile(Exception e)
+        {
+            WriteCrashFile(e, e != null ? e.ToString() : "(不明)");
+        }
+
+        /// <summary>
+        /// 例外の詳細を 記録フォルダの crash_日時.txt に書き出す（画面の出来事ログが読めない場合の備え・v2.41）。
+        /// 書けたときはそのファイルのパスを返す。書けなかったとき（置き場がない等）は null。
+        /// </summary>
+        public static string WriteCrashFile(Exception e, string text)
+        {
+            try
+            {
+                string dir = AppConfig.RecordDir;
+                Directory.CreateDirectory(dir);
+                string path = Path.Combine(dir, "crash_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".txt");
+                string body = "コピートレードEA監視エージェント v2.45 が例外で終了しました\r\n"
+                            + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\r\n"
+                            + "スレッド: " + (Thread.CurrentThread.Name ?? "(名前なし)") + "\r\n\r\n"
+                            + text + "\r\n";
+                File.WriteAllText(path, body, new UTF8Encoding(false));
+                return path;
+            }
+            catch (Exception) { return null; }
+        }
+    }
+}
