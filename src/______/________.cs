@@ -260,7 +260,7 @@ namespace CopyTradeMonitor {
             if (!diff.HasValue) return "";
             bool guessed;
             double pip = PriceDiff.Pip(p.Symbol, PipOverrides, out guessed);
-            TodayDiffs.AddOpen(p.Symbol, diff.Value / pip, guessed);
+            TodayDiffs.AddOpen(p.Symbol, diff.Value / pip, !guessed);
             compare = "マスター比 " + PriceDiff.Words(diff.Value, pip, guessed);
             return "（" + compare + "）";
         }
@@ -272,7 +272,7 @@ namespace CopyTradeMonitor {
             bool guessed;
             double pip = PriceDiff.Pip(c.Symbol, PipOverrides, out guessed);
             double? diff = PriceDiff.Close(c.Side, m.ClosePrice, c.ClosePrice);
-            if (diff.HasValue) TodayDiffs.AddClose(c.Symbol, diff.Value / pip, guessed);
+            if (diff.HasValue) TodayDiffs.AddClose(c.Symbol, diff.Value / pip, !guessed);
             double? pnl = PriceDiff.Pnl(c.Side, c.OpenPrice, c.ClosePrice, m.Side, m.OpenPrice, m.ClosePrice);
             if (!pnl.HasValue) return "";
             compare = "マスター比損益 " + PriceDiff.SignedWords(pnl.Value, pip, guessed);

@@ -142,7 +142,7 @@ namespace CopyTradeMonitor
                 + DiskWatch.Th(level == 2 ? Math.Min(CritGb, WarnGb) : WarnGb) + "）。";
             if (repeat) body += "少ない状態が " + AliveWords.Dur(now - s.Since) + " 続いています。";
             if (level == 2) body += "空きが無くなると、MT4/5 がログや取引の記録を書けなくなり、止まることがあります。";
-            return MonEvent.Make(level == 2 ? Level.Crit : Level.Warn,
+            return MonEvent.Make(level == 2 ? Level.Critical : Level.Warn,
                 (level == 2 ? "pc-disk-crit-" : "pc-disk-low-") + KeyOf(root), head, body);
         }
 
