@@ -330,6 +330,7 @@ namespace CopyTradeMonitor
             }
         }
 
+        // ---- 表に出す行（1取引＝1行。マスターとスレーブを横につなげる） ----
         public class CompareViewRow
         {
             public string OpenText { get; set; }
@@ -337,7 +338,7 @@ namespace CopyTradeMonitor
             public string Side { get; set; }
             public string Accounts { get; set; }
             public string Lots { get; set; }
-            public string OpenPrices { get; set; }
+            public string OpenPrices { get; set; }       // マスター → スレーブの建値
             public string OpenAdv { get; set; }
             public Brush OpenAdvBrush { get; set; }
             public string OpenDelay { get; set; }
@@ -346,7 +347,7 @@ namespace CopyTradeMonitor
             public string CloseAdv { get; set; }
             public Brush CloseAdvBrush { get; set; }
             public string CloseDelay { get; set; }
-            public string Moves { get; set; }
+            public string Moves { get; set; }            // 値幅（マスター → スレーブ）
             public string MoveDiff { get; set; }
             public Brush MoveDiffBrush { get; set; }
             public string State { get; set; }

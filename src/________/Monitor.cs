@@ -141,7 +141,7 @@ namespace CopyTradeMonitor
         }
 
         /// <summary>設定を編集して保存する。保存に失敗したら反映しない。</summary>
-        public bool UpdateConfig(Action<AppConfig> edit, bool rebuildTargets)
+        public bool UpdateConfig(Action<AppConfig> edit, bool rebuildTargets = false)
         {
             return ApplyConfig(edit, rebuildTargets, false);
         }

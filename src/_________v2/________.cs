@@ -270,6 +270,7 @@ namespace CopyTradeMonitor
             }
             _manualTargets = Group("自動発見に失敗したときの手入力", names);
             _manualTargets.Visibility = Visibility.Collapsed;
+            panel.Children.Add(_manualTargets);
             panel.Children.Add(Fold("異常判定のしきい値（通常変更不要）", BuildThresholds(false)));
             return WithSaveBar(panel);
         }

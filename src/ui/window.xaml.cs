@@ -7,7 +7,6 @@ using System.Web.Script.Serialization;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using CopyTradeMonitor.Tools;
 using WinColor = System.Windows.Media.Color;
 using DrawColor = System.Drawing.Color;
 using Panel = System.Windows.Controls.Panel;

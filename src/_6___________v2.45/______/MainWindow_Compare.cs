@@ -22,30 +22,6 @@ namespace CopyTradeMonitor
         // （読み込みは別スレッドで行い、終わったら画面のスレッドに戻す）
         // ===================================================================
 
-        // ---- 表に出す行（1取引＝1行。マスターとスレーブを横につなげる） ----
-        class CompareViewRow
-        {
-            public string OpenText { get; set; }
-            public string Symbol { get; set; }
-            public string Side { get; set; }
-            public string Accounts { get; set; }
-            public string Lots { get; set; }
-            public string OpenPrices { get; set; }       // マスター → スレーブの建値
-            public string OpenAdv { get; set; }
-            public Brush OpenAdvBrush { get; set; }
-            public string OpenDelay { get; set; }
-            public string CloseText { get; set; }
-            public string ClosePrices { get; set; }
-            public string CloseAdv { get; set; }
-            public Brush CloseAdvBrush { get; set; }
-            public string CloseDelay { get; set; }
-            public string Moves { get; set; }            // 値幅（マスター → スレーブ）
-            public string MoveDiff { get; set; }
-            public Brush MoveDiffBrush { get; set; }
-            public string State { get; set; }
-            public Brush StateBrush { get; set; }
-        }
-
         CompareViewRow ToCompareRow(CompareRow r)
         {
             JTrade m = r.Master, s = r.Slave;
@@ -386,7 +362,7 @@ namespace CopyTradeMonitor
             return g;
         }
 
-        static void AddCol(DataGrid g, string header, string path, double star)
+        static void AddCol(DataGrid g, string header, string path, double star = 0)
         {
             var c = new DataGridTextColumn { Header = header, Binding = new System.Windows.Data.Binding(path) };
             c.Width = star > 0 ? new DataGridLength(star, DataGridLengthUnitType.Star) : DataGridLength.Auto;

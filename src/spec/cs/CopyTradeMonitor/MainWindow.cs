@@ -40,6 +40,7 @@ namespace CopyTradeMonitor
                 foreach (var p in m.PosList)
                 {
                     no++;
+                    PairRow Row(int n) { var r = new PairRow { No = n.ToString(), Arrow = "→", StateBrush = MutedBrush }; FillMaster(r, m, p); return r; }
                     // 未約定（指値・逆指値）はスレーブの現在ポジションに行く時だけあり、
                     // EA の対応表にも入らない。「決済済み・見送り」判定に混ぜると誤通知になる
                     if (p.IsPending)
@@ -283,6 +284,8 @@ namespace CopyTradeMonitor
             if (Content is FrameworkElement root && Math.Abs(_fontScale - 1.0) >= 0.001)
                 root.LayoutTransform = new ScaleTransform(_fontScale, _fontScale);
             _fontLabel.Text = (int)Math.Round(_fontScale * 100) + "%";
+            _detailView = c.ui_detail_view;
+            ApplyDetailView();
             if (_tabs != null && c.ui_tab >= 0 && c.ui_tab < _tabs.Items.Count)
             {
                 var item = _tabs.Items[c.ui_tab];
