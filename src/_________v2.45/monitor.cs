@@ -94,6 +94,10 @@ namespace CopyTradeMonitor
             string[] slavopens = { "slave-missing-", "slave-back-" };
             foreach (string o in slavopens)
                 if (key.StartsWith(o, StringComparison.Ordinal)) return "slave-target:" + key.Substring(o.Length);
+            // 状態コードの異常（slave-state-名前-コード）と、その回復（slave-state-名前）を同じ主題にする
+            int cut = key.LastIndexOf('-'), code;
+            if (key.StartsWith("slave-state-", StringComparison.Ordinal) && cut > "slave-state-".Length && int.TryParse(key.Substring(cut + 1), out code))
+                key = key.Substring(0, cut);
             string[] sopens = { "slave-stale-", "slave-recover-", "slave-error-", "slave-mapread-", "slave-state-", "slave-deinit-" };
             foreach (string o in sopens)
                 if (key.StartsWith(o, StringComparison.Ordinal)) return "slave:" + key.Substring(o.Length);

@@ -47,21 +47,44 @@ namespace CopyTradeMonitor.Tests
 
         public Engine Start() { Mon.Start(); return this; }
 
-        public MonEvent WaitFor(string keyStart, int seconds = 15)
+        /// <summary>キーが keyStart で始まるイベントが count 件になるまで待ち、いちばん新しいものを返す</summary>
+        public MonEvent WaitFor(string keyStart, int count = 1, int seconds = 15)
         {
-            DateTime until = DateTime.Now.AddSeconds(seconds);
-            while (DateTime.Now < until)
-            {
-                MonEvent e = Find(keyStart);
-                if (e != null) return e;
-                Thread.Sleep(100);
-            }
-            throw new Exception("イベント " + keyStart + " が来ません。来たもの: " + string.Join(", ", Mon.GetSnapshot().Events.ConvertAll(x => x.Key).ToArray()));
+            Until(() => All(keyStart).Count >= count, seconds, "イベント " + keyStart);
+            return All(keyStart)[0];
+        }
+
+        public List<MonEvent> All(string keyStart)
+        {
+            return Mon.GetSnapshot().Events.FindAll(x => x.Key != null && x.Key.StartsWith(keyStart, StringComparison.Ordinal));
         }
 
         public MonEvent Find(string keyStart)
         {
-            return Mon.GetSnapshot().Events.Find(x => x.Key != null && x.Key.StartsWith(keyStart, StringComparison.Ordinal));
+            List<MonEvent> all = All(keyStart);
+            return all.Count > 0 ? all[0] : null;
+        }
+
+        public void Until(Func<bool> done, int seconds = 15, string what = "条件")
+        {
+            DateTime until = DateTime.Now.AddSeconds(seconds);
+            while (!done())
+            {
+                if (DateTime.Now > until)
+                    throw new Exception(what + " になりません。来たイベント: " + string.Join(", ", Mon.GetSnapshot().Events.ConvertAll(x => x.Key).ToArray()));
+                Thread.Sleep(100);
+            }
+        }
+
+        // Mono の名前付き共有メモリは開いている読み手がいる間は名前が残るので、テストごとに別の口座番号を使う
+        public static string SlaveName(string login) { return ShmDiscovery.SlavePrefix + login + "_11"; }
+
+        /// <summary>スレーブEA（magic 11）の本文。lines は POSL・CLSL などの行</summary>
+        public static string SlaveText(string login, string master, long t, string state, int masterPos, string cnt, params string[] lines)
+        {
+            int pos = Array.FindAll(lines, l => l.StartsWith("POSL,")).Length;
+            return "SLV,1|ID," + login + ",11,EURUSD,6.40,MT5,1|TIME," + t + "|STATE," + state + "|MASTER," + master + ",1," + masterPos + "|POS," + pos + "," + pos
+                + "|PL,0,0,0,0,USD|CNT," + cnt + (lines.Length > 0 ? "|" + string.Join("|", lines) : "") + "|<END>";
         }
 
         public void Dispose()
@@ -82,15 +105,15 @@ namespace CopyTradeMonitor.Tests
         [Fact]
         public void EngineStartsAndReportsNewMasterPosition()
         {
-            using (var ea = EaStandIn.Master("5001"))
+            using (var ea = EaStandIn.Master("5000"))
             {
                 ea.Text = t => Engine.MasterText(t);
-                using (var eng = new Engine("{\"accounts\":[\"5001\"]}").Start())
+                using (var eng = new Engine("{\"accounts\":[\"5000\"]}").Start())
                 {
                     eng.WaitFor("start");
                     Thread.Sleep(1000);
                     ea.Text = t => Engine.MasterText(t, "777,BUY,EURUSD,0.10,1.08500,0,0,0,,3");
-                    MonEvent e = eng.WaitFor("mopen-5001-777");
+                    MonEvent e = eng.WaitFor("mopen-5000-777");
                     Assert.Contains("EURUSD", e.Title);
                 }
             }
