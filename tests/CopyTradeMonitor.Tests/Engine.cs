@@ -26,9 +26,9 @@ namespace CopyTradeMonitor.Tests
             foreach (string f in Directory.GetFiles(AppConfig.Dir, "config.json*")) File.Delete(f);
         }
 
-        public Engine(string configJson, Action<string> prepareTerminals = null)
+        public Engine(string configJson, Action<string> prepareTerminals = null, bool fresh = true)
         {
-            Reset();
+            if (fresh) Reset();
             if (configJson != null) File.WriteAllText(AppConfig.Path, configJson);
             TerminalBase = Path.Combine(Path.GetTempPath(), "ctm-terminals-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(TerminalBase);
