@@ -149,7 +149,7 @@ namespace CopyTradeMonitor
         MonEvent OkEvent(string root, double free, St s, DateTime now)
         {
             string drv = DiskWatch.NameOf(root);
-            Level lvl = Level.Info; string key = "pc-disk-ok-" + KeyOf(root);
+            Level lvl = Level.Ok; string key = "pc-disk-ok-" + KeyOf(root);
             string head = "ディスクの空きが戻りました（" + drv + " 残り " + DiskWatch.Gb(free) + "）";
             return MonEvent.Make(lvl, key, head, drv + " ドライブの空きが " + DiskWatch.Gb(free) + " に戻りました（少なかったのは約 "
                 + AliveWords.Dur(now - s.Since) + "）。");
