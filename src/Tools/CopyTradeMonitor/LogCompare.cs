@@ -19,7 +19,7 @@ namespace CopyTradeMonitor
         static readonly Regex RxLink = new Regex(@"注文：スレーブチケット (\d+) <- マスターチケット (\d+)(?: \(([^)]*)\))?", RegexOptions.Compiled);
         static readonly Regex RxSync = new Regex(@"MT_Sync_(\d+)", RegexOptions.Compiled);
         static readonly Regex Rx4Open = new Regex(@"'(\d+)': order was opened : #(\d+) (buy|sell) ([\d.]+) (\S+) at ([\d.]+)", RegexOptions.Compiled);
-        static readonly Regex Rx4Close = new Regex(@"'(\d+)': order #(\d+) (buy|sell) ([\d.]+) (\S+) at ([\d.]+) .*closed (?:due [a-z-]+ )?at price ([\d.]+)", RegexOptions.Compiled);
+        static readonly Regex Rx4Close = new Regex(@"'(\d+)': order #(\d+) (buy|sell) ([\d.]+) (\S+) at ([\d.]+) .*closed (?:due [a-z -]+ )?at price ([\d.]+)", RegexOptions.Compiled);
         static readonly Regex Rx4Req = new Regex(@"'(\d+)': order (buy|sell) market ([\d.]+) (\S+)", RegexOptions.Compiled);
         static readonly Regex Rx4Fail = new Regex(@"'(\d+)': order (buy|sell) ([\d.]+) (\S+) opening at market", RegexOptions.Compiled);
         static readonly Regex Rx5Deal = new Regex(@"'(\d+)': deal #\d+ (buy|sell) ([\d.]+) (\S+) at ([\d.]+) done \(based on order #(\d+)\)", RegexOptions.Compiled);
