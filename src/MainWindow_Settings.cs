@@ -85,21 +85,22 @@ namespace CopyTradeMonitor
             foreach (Button b in _saveBtns) b.Background = _settingsDirty ? LevelBrush["warn"] : HeaderBrush;
         }
 
-        private static void Fill(TextBox[] boxes, List<string> values)
+        // 枠に値を入れる（画面からの入力ではないので「変更あり」にしない）
+        private void Fill(TextBox[] boxes, List<string> values)
         {
+            bool loading = _loadingSettings;
+            _loadingSettings = true;
             for (int i = 0; i < boxes.Length; i++) boxes[i].Text = i < values.Count ? values[i] : "";
+            _loadingSettings = loading;
         }
 
         // 手入力の枠に、いま登録されている口座を入れる（入れた内容を覚えておき、保存のときに突き合わせる）
         private void LoadAccountBoxes()
         {
-            bool loading = _loadingSettings;
-            _loadingSettings = true;
             Fill(_accountBoxes, _mon.Config.accounts);
             Fill(_slaveBoxes, _mon.Config.slave_accounts);
             _accountsLoaded = Boxed(_mon.Config.accounts, _accountBoxes.Length);
             _slavesLoaded = Boxed(_mon.Config.slave_accounts, _slaveBoxes.Length);
-            _loadingSettings = loading;
         }
 
         private static string Boxed(List<string> values, int max)

@@ -114,7 +114,7 @@ namespace CopyTradeMonitor.Tests
             {
                 master.Text = t => Engine.MasterText(t);
                 ea.Text = t => Engine.SlaveText("6701", "5701", t, "0,正常", 0, "0,0,0,0,0,0,0");
-                using (var eng = new Engine("{\"accounts\":[\"5701\"],\"slave_accounts\":[\"6701_11\"],\"daily_summary_time\":\"23:59\"}").Start())
+                using (var eng = new Engine("{\"accounts\":[\"5701\"],\"slave_accounts\":[\"6701_11\"],\"daily_summary_time\":\"\"}").Start())
                 {
                     eng.Until(() => eng.Mon.GetSnapshot().Overall == "ok");
                     Thread.Sleep(800);
