@@ -112,9 +112,10 @@ namespace CopyTradeMonitor.Tests
                 {
                     eng.WaitFor("start");
                     Thread.Sleep(1000);
-                    ea.Text = t => Engine.MasterText(t, "777,BUY,EURUSD,0.10,1.08500,0,0,0,,3");
+                    ea.Text = t => Engine.MasterText(t, "777,BUY,EURUSD,0.10,1.08500,0,0,0,,3", "778,SELL,EURUSD,0.10,1.08400,0,0,0,,500");
                     MonEvent e = eng.WaitFor("mopen-5000-777");
                     Assert.Contains("EURUSD", e.Title);
+                    Assert.Null(eng.Find("mopen-5000-778"));   // 120 秒より古い建玉は新規と言わない
                 }
             }
         }

@@ -21,6 +21,7 @@ namespace CopyTradeMonitor.Tests
                     Assert.Equal(Level.Ok, eng.WaitFor("shm-recover-5101").Level);
                     ea.Frozen = true;
                     Assert.Equal(Level.Warn, eng.WaitFor("shm-stale-5101").Level);
+                    Assert.Equal("warn", eng.Mon.GetSnapshot().Overall);
                     eng.WaitFor("shm-missing-5101", 2);
                     ea.Frozen = false;
                     eng.WaitFor("shm-recover-5101", 2);
