@@ -59,7 +59,7 @@ namespace CopyTradeMonitor
         /// <summary>「+1.2 pips」「値段 -0.52」</summary>
         public static string SignedWords(double pnl, double pip, bool guessed)
         {
-            if (guessed) return "値段 " + Math.Round(pnl, 5).ToString("+0.#####;-0.#####;0", CultureInfo.InvariantCulture);
+            if (guessed) return "値段 " + SignedPrice(pnl);
             return Signed(pnl / pip) + " pips";
         }
 
@@ -75,6 +75,12 @@ namespace CopyTradeMonitor
         {
             if (r.MSymbol.Length == 0 || !r.HasSlave || r.MClosePrice <= 0 || r.SClosePrice <= 0) return null;
             return Close(r.SSide, r.MClosePrice, r.SClosePrice);
+        }
+
+        /// <summary>符号付きの値段の差（pips の分からない銘柄）</summary>
+        internal static string SignedPrice(double diff)
+        {
+            return Math.Round(diff, 5).ToString("+0.#####;-0.#####;0", CultureInfo.InvariantCulture);
         }
 
         /// <summary>符号付きの pips（MainWindow.Pips と同じ書き方）</summary>
@@ -165,7 +171,7 @@ namespace CopyTradeMonitor
         static string Avg(double sum, int n, bool known)
         {
             double v = sum / n;
-            return known ? PriceDiff.Signed(v) : Math.Round(v, 5).ToString("+0.#####;-0.#####;0", CultureInfo.InvariantCulture);
+            return known ? PriceDiff.Signed(v) : PriceDiff.SignedPrice(v);
         }
     }
 
