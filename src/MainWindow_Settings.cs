@@ -62,8 +62,10 @@ namespace CopyTradeMonitor
             bar.Children.Add(btn);
             bar.Children.Add(msg);
             panel.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler((s, e) => MarkDirty()));
-            panel.AddHandler(ToggleButton.CheckedEvent, new RoutedEventHandler((s, e) => MarkDirty()));
-            panel.AddHandler(ToggleButton.UncheckedEvent, new RoutedEventHandler((s, e) => MarkDirty()));
+            // 折りたたみ（Fold）の見出しの開け閉めは入力ではないので「変更あり」にしない
+            RoutedEventHandler toggled = (s, e) => { if (e.OriginalSource is CheckBox || e.OriginalSource is RadioButton) MarkDirty(); };
+            panel.AddHandler(ToggleButton.CheckedEvent, toggled);
+            panel.AddHandler(ToggleButton.UncheckedEvent, toggled);
             panel.AddHandler(PasswordBox.PasswordChangedEvent, new RoutedEventHandler((s, e) => MarkDirty()));
             var root = new DockPanel();
             DockPanel.SetDock(bar, Dock.Top);
