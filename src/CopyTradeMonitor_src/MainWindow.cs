@@ -74,13 +74,10 @@ namespace CopyTradeMonitor
                             {
                                 _histLoading = false;
                                 if (_tabs.SelectedItem != (object)_tabCopyHistory || _hiddenReleased) return;
-                                if (old != null)
-                                {
-                                    _histOld = old;
-                                    _histOldPeriod = want;
-                                    _histOldDay = DateTime.Today;
-                                }
-                                else
+                                _histOld = old ?? new List<TradeRecord>();   // 読めなかったときは無しとして出し、読み直しを繰り返さない
+                                _histOldPeriod = want;
+                                _histOldDay = DateTime.Today;
+                                if (old == null)
                                 {
                                     _histMsg.Text = "古い履歴の読み込みに失敗: " + err;
                                     _histMsg.Visibility = Visibility.Visible;
