@@ -64,7 +64,7 @@ namespace CopyTradeMonitor
         private static extern bool WTSQuerySessionInformation(nint hServer, int sessionId, int infoClass, out nint buffer, out int bytes);
         [DllImport("wtsapi32.dll")] private static extern void WTSFreeMemory(nint p);
         private const int WTS_CURRENT_SESSION = -1;
-        private const int WTSConnectState = 14;   // WTS_INFO_CLASS
+        private const int WTSConnectState = 8;    // WTS_INFO_CLASS
         private const int WTSDisconnected = 4;    // WTS_CONNECTSTATE_CLASS
 
         /// <summary>最後にキーボード・マウスで触ってから何分（読めなければ 0）。</summary>
