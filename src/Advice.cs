@@ -12,10 +12,10 @@ namespace CopyTradeMonitor
             string bkey = BrokerCause.KindOfKey(k);
             if (bkey != null) return BrokerCause.AdviceOf(bkey);
             if (k.StartsWith("conn-lost-"))
-                return "業者のサーバーか回線の問題です。MT4/5 は自動で再接続を試みますので、数分待ってください。戻らないときは、MT4/5 の右下の接続の表示を見て、再ログイン（ファイル → 取引口座にログイン）するか、業者の状況と VPS のインターネットを確認してください。";
+                return ConnWatch.AdviceLost;
             if (k.StartsWith("pc-disk-"))
                 return "ごみ箱を空にする、Windows の「ディスク クリーンアップ」を使う、使っていない MT4/5 を消す、MT4/5 の古いログ（MT4/5 の「ファイル → データフォルダを開く」の logs と MQL4・MQL5 の Logs）を消すなどで空きを作ってください。";
-            if (k == "power-resume")
+            if (k == AliveReport.ResumeKey)
                 return "MT4/5 がつながり直したか、EA が動いているかを確かめてください。監視していなかった間の取引は、MT4/5 の「口座履歴」で確かめてください。PC で動かし続けるときは、Windows の電源の設定でスリープしないようにしてください。";
             if (k.StartsWith("shm-dead-"))
                 return "マスターの MT4/5 で EA がチャートから外れています。意図しない場合は、マスターEA をチャートに乗せ直してください。";

@@ -29,7 +29,7 @@ namespace CopyTradeMonitor
             bool periodChanged = period != _histPeriodShown || DateTime.Today != _histDayShown;
             if (!periodChanged && !_histDirty) return;
             // 件数が多いときは 60 秒に 1 回だけ作り直す
-            if (!periodChanged && _histSrcCount > 5000 && (DateTime.Now - _histBuiltAt).TotalSeconds < 60) return;
+            if (!periodChanged && _histSrcCount > HistBigCount && (DateTime.Now - _histBuiltAt).TotalSeconds < HistBigRefreshSec) return;
 
             _histDirty = false;
             _histBuiltAt = DateTime.Now;
@@ -111,7 +111,7 @@ namespace CopyTradeMonitor
             int openCount = 0, closedCount = 0, uncopiedCount = 0, profitCount = 0;
             var total = new MoneySum();
             _histSrcCount = source.Count;
-            _histBuiltNote.Text = source.Count <= 5000
+            _histBuiltNote.Text = source.Count <= HistBigCount
                 ? ""
                 : DateTime.Now.ToString("HH:mm:ss") + " 時点（件数が多いので60秒ごとに更新）";
 
@@ -173,7 +173,7 @@ namespace CopyTradeMonitor
                 if (stateSel == "未コピー" && rec.Kind != "uncopied") continue;
 
                 _histShown.Add(rec);
-                if (rows.Count < 5000) rows.Add(ToHistoryRow(rec, pips));
+                if (rows.Count < MaxHistRows) rows.Add(ToHistoryRow(rec, pips));
 
                 double? openDiff = PriceDiff.RecordOpen(rec);
                 double? closeDiff = PriceDiff.RecordClose(rec);
@@ -260,7 +260,7 @@ namespace CopyTradeMonitor
         private void ReleaseWhileHidden()
         {
             if (_hiddenSince == DateTime.MaxValue) HiddenBegin();
-            if (_hiddenReleased || (DateTime.Now - _hiddenSince).TotalSeconds < 30) return;
+            if (_hiddenReleased || (DateTime.Now - _hiddenSince).TotalSeconds < HiddenReleaseSec) return;
             _hiddenReleased = true;
             ReleaseTabData(true);
         }

@@ -279,7 +279,7 @@ namespace CopyTradeMonitor
             row.Background = LevelBg[v.Level];
             bool coloured = v.Level == "ok" || v.Level == "warn" || v.Level == "critical";
             row.BorderBrush = coloured ? LevelBrush[v.Level] : Brushes.Transparent;
-            row.BorderThickness = new Thickness(4, 0, 0, 0);
+            row.BorderThickness = new Thickness(BandWidth, 0, 0, 0);
         }
 
         //──────────────────────────────────────────────────────────── 行へのふるまい（削除・改名）
@@ -289,7 +289,7 @@ namespace CopyTradeMonitor
             g.Loaded += delegate(object s, RoutedEventArgs e)
             {
                 System.Windows.Controls.Primitives.DataGridColumnHeadersPresenter p = FindChild<System.Windows.Controls.Primitives.DataGridColumnHeadersPresenter>(g);
-                if (p != null) p.Margin = new Thickness(4, 0, 0, 0);
+                if (p != null) p.Margin = new Thickness(BandWidth, 0, 0, 0);
             };
         }
 

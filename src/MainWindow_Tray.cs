@@ -192,7 +192,7 @@ namespace CopyTradeMonitor
             var poll = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
             poll.Tick += delegate(object s, EventArgs e)
             {
-                if (!done.WaitOne(0) && (DateTime.Now - t0).TotalMilliseconds < 6500) return;
+                if (!done.WaitOne(0) && (DateTime.Now - t0).TotalMilliseconds < QuitWaitMs) return;
                 poll.Stop();
                 ShutdownApp();
             };

@@ -544,7 +544,7 @@ namespace CopyTradeMonitor
             if (note.Length == 0) return;
             ev.Text = (ev.Text ?? "") + note;
             if (!recover && ev.AdviceText == null)
-                ev.AdviceText = "業者のサーバーか回線の問題です。MT4/5 は自動で再接続を試みますので、数分待ってください。戻らないときは、MT4/5 の右下の接続の表示を見て、再ログイン（ファイル → 取引口座にログイン）するか、業者の状況と VPS のインターネットを確認してください。";
+                ev.AdviceText = ConnWatch.AdviceLost;
         }
 
         static string LoginOfShmName(string name)
@@ -924,7 +924,7 @@ namespace CopyTradeMonitor
                     if (events == null) return;
                     WinEvent planned = null;
                     foreach (WinEvent we in events)
-                        if (we.Id == 1074 && we.Provider == "User32" && (planned == null || we.At > planned.At)) planned = we;
+                        if (we.Id == 1074 && we.Provider == ShutdownInfo.User32 && (planned == null || we.At > planned.At)) planned = we;
                     ShutdownInfo info = new ShutdownInfo { Read = true };
                     if (planned != null) info.ApplyPlanned(planned);
                     lock (box) box[0] = info;

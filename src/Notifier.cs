@@ -551,7 +551,7 @@ namespace CopyTradeMonitor
         /// 1 日 1 回の生存の通知
         private static bool IsDailyAlive(MonEvent ev)
         {
-            return ev.Level == Level.Info && ev.Key == "alive-daily";
+            return ev.Level == Level.Info && ev.Key == AliveReport.DailyKey;
         }
 
         /// <summary>異常のほか、起動・一時停止・再開・停止のときに送る。</summary>

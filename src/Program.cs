@@ -29,7 +29,7 @@ namespace CopyTradeMonitor
             AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(OnUnhandled);
             // Windows と一緒に起動する（タスクスケジューラ）場合は --autostart が付けて渡す。起動回数の記録に使う
             foreach (string a in args ?? new string[0])
-                if (string.Equals(a, "--autostart", StringComparison.OrdinalIgnoreCase)) Monitor.AutoStarted = true;
+                if (string.Equals(a, AutoStart.Arg, StringComparison.OrdinalIgnoreCase)) Monitor.AutoStarted = true;
             Monitor mon;
             try { mon = new Monitor(); }
             catch (Exception e)

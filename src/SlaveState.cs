@@ -417,7 +417,7 @@ namespace CopyTradeMonitor {
                     _knownPos = nowPos;
                 } else {
                     foreach (ShmPosition q in p.Positions) {
-                        if (_knownPos.Contains(q.Ticket) || q.AgeSeconds > 120 || IsRemainder(q, nowPos)) continue;
+                        if (_knownPos.Contains(q.Ticket) || q.AgeSeconds > ShmState.FreshSeconds || IsRemainder(q, nowPos)) continue;
                         string compare;
                         var e = MonEvent.Make(Level.Info, "sopen-" + Name + "-" + q.Ticket,
                             MonEvent.Role("スレーブ", Nick) + q.SideJp + " " + q.Symbol + " " + ShmReader.Px(q.Price)
@@ -695,7 +695,7 @@ namespace CopyTradeMonitor {
                 if (_closedByMaster.Count > 5000) { _closedByMaster.Clear(); _closedDirty = true; }
                 if (_waitingMaster.Count > 5000) { _waitingMaster.Clear(); _waitDirty = true; }
                 if (_beforeWatch.Count > 5000) _beforeWatch.Clear();
-                if (_ticketHints.Count > 0 && (now - _hintsAt).TotalSeconds > 30) _ticketHints.Clear();
+                if (_ticketHints.Count > 0 && (now - _hintsAt).TotalSeconds > HintKeepSec) _ticketHints.Clear();
             }
 
             if (WarnBehind && p.Code == 0 && p.MasterAlive && missing > 0) {
