@@ -142,7 +142,7 @@ namespace CopyTradeMonitor
 		public const string KernelGeneral = "Microsoft-Windows-Kernel-General";
 		public const string KernelPower = "Microsoft-Windows-Kernel-Power";
 		public const string User32 = "User32";
-		public const string EventLogP = "EventLog";
+		public const string EventLog = "EventLog";
 		public bool Read;
 		public bool Rebooted;
 		public DateTime? BootAt;
@@ -168,7 +168,7 @@ namespace CopyTradeMonitor
 			foreach (WinEvent e in list)
 			{
 				if (e.At <= lastAlive) continue;
-				if ((e.Id == 12 && e.Provider == KernelGeneral) || (e.Id == 6005 && e.Provider == EventLogP))
+				if ((e.Id == 12 && e.Provider == KernelGeneral) || (e.Id == 6005 && e.Provider == EventLog))
 				{
 					r.Rebooted = true; r.BootAt = e.At;
 					break;
@@ -179,7 +179,7 @@ namespace CopyTradeMonitor
 			{
 				bool beforeBoot = !r.BootAt.HasValue || e.At <= r.BootAt.Value.AddSeconds(60);
 				// 予期しない停止（Kernel-Power 41 / EventLog 6008）
-				if (((e.Id == 41 && e.Provider == KernelPower) || (e.Id == 6008 && e.Provider == EventLogP))
+				if (((e.Id == 41 && e.Provider == KernelPower) || (e.Id == 6008 && e.Provider == EventLog))
 					&& e.At > lastAlive && (!r.BootAt.HasValue || e.At <= r.BootAt.Value.AddMinutes(10)))
 				{
 					r.Unexpected = true;
@@ -189,7 +189,7 @@ namespace CopyTradeMonitor
 				if (e.Id == 1074 && e.Provider == User32 && e.At >= from && beforeBoot && plan == null)
 					plan = e;
 				// 正常な停止（Kernel-General 13 / EventLog 6006）
-				else if (((e.Id == 13 && e.Provider == KernelGeneral) || (e.Id == 6006 && e.Provider == EventLogP))
+				else if (((e.Id == 13 && e.Provider == KernelGeneral) || (e.Id == 6006 && e.Provider == EventLog))
 					&& e.At >= from && beforeBoot)
 					r.CleanShutdown = true;
 			}

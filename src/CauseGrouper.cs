@@ -42,14 +42,14 @@ namespace CopyTradeMonitor
                 }
                 foreach (string k in done) _groups.Remove(k);
             }
-            List<MonEvent> out_ = new List<MonEvent>();
+            List<MonEvent> events = new List<MonEvent>();
             foreach (Grp g in ready)
             {
                 MonEvent ev = Build(g.Items, brokerOf);
                 // 「起きた時刻」は代表（最初の1本）の時刻
-                ev.At = g.At; out_.Add(ev);
+                ev.At = g.At; events.Add(ev);
             }
-            return out_;
+            return events;
         }
 
         // 口座の名乗り（nick が無ければ登録の口座名、それも無ければ口座番号）＋平台
@@ -78,12 +78,12 @@ namespace CopyTradeMonitor
             foreach (BrokerCause c in accs)
             {
                 string nm = LabelOf(c, brokerOf);
-                List<KeyValuePair<string, List<string>>> lit;
-                if (!map.TryGetValue(nm, out lit)) { lit = new List<KeyValuePair<string, List<string>>>(); map[nm] = lit; order.Add(nm); }
-                int idx = lit.FindIndex(delegate (KeyValuePair<string, List<string>> x) { return x.Key == c.Login; });
-                if (idx < 0) { lit.Add(new KeyValuePair<string, List<string>>(c.Login, new List<string>())); idx = lit.Count - 1; }
-                KeyValuePair<string, List<string>> kv = lit[idx];
-                if (!kv.Value.Contains(c.Magic)) lit[idx].Value.Add(c.Magic);
+                List<KeyValuePair<string, List<string>>> logins;
+                if (!map.TryGetValue(nm, out logins)) { logins = new List<KeyValuePair<string, List<string>>>(); map[nm] = logins; order.Add(nm); }
+                int idx = logins.FindIndex(delegate (KeyValuePair<string, List<string>> x) { return x.Key == c.Login; });
+                if (idx < 0) { logins.Add(new KeyValuePair<string, List<string>>(c.Login, new List<string>())); idx = logins.Count - 1; }
+                KeyValuePair<string, List<string>> kv = logins[idx];
+                if (!kv.Value.Contains(c.Magic)) logins[idx].Value.Add(c.Magic);
             }
             // 1つの対象なら口座と magic を名指しする
             string who = accs.Count == 1 ? order[0] + "・口座 " + accs[0].Login + " magic " + accs[0].Magic
@@ -95,9 +95,9 @@ namespace CopyTradeMonitor
                 List<string> segs = new List<string>();
                 foreach (string nm in order)
                 {
-                    List<string> items2 = new List<string>();
-                    foreach (KeyValuePair<string, List<string>> kv in map[nm]) items2.Add("口座 " + kv.Key + " magic " + string.Join("・", kv.Value.ToArray()));
-                    segs.Add(nm + "（" + string.Join("／", items2.ToArray()) + "）");
+                    List<string> loginTexts = new List<string>();
+                    foreach (KeyValuePair<string, List<string>> kv in map[nm]) loginTexts.Add("口座 " + kv.Key + " magic " + string.Join("・", kv.Value.ToArray()));
+                    segs.Add(nm + "（" + string.Join("／", loginTexts.ToArray()) + "）");
                 }
                 body.Append("\n対象：").Append(string.Join("、", segs.ToArray()));
             }

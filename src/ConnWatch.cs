@@ -155,28 +155,28 @@ namespace CopyTradeMonitor
         /// 読んだ 1 行を当てはめる。口座の記録だけを返す（MT4/5 の始まり／終わりは当てはめるだけ）。
         public List<MonEvent> Feed(ConnEvent e, string terminal)
         {
-            var outp = new List<MonEvent>();
+            var events = new List<MonEvent>();
             var s = Apply(e, terminal);
-            if (s == null || !e.Lost) return outp;
+            if (s == null || !e.Lost) return events;
 
             // 遅れて原因が見つかるかもしれない通知。
             Pending p;
-            if (!_pending.TryGetValue(e.Login, out p) || StartupOnly(s)) return outp;
+            if (!_pending.TryGetValue(e.Login, out p) || StartupOnly(s)) return events;
 
             if (p.RecoveredAt != null)
             {
                 // 回復の通知はもう出た。回復の後から書かれた切れ方だけを受け取る。
                 if (!p.Found && e.At <= p.At.AddSeconds(AfterAlertSeconds) && e.At >= p.At.AddMinutes(-PendingMinutes))
                 { p.Found = true; p.CauseAt = e.At; p.CauseReason = e.Reason; p.CauseRaw = e.Raw; }
-                return outp;
+                return events;
             }
             if (s.LostAt <= p.At.AddSeconds(AfterAlertSeconds) && (p.At - s.LostAt).TotalHours <= RelevantHours
                 && s.LastLostAt >= p.At.AddMinutes(-PendingMinutes))
             {
                 _pending.Remove(e.Login);
-                outp.Add(LostEvent(s, p));
+                events.Add(LostEvent(s, p));
             }
-            return outp;
+            return events;
         }
 
         private ConnState Apply(ConnEvent e, string terminal)
@@ -346,7 +346,7 @@ namespace CopyTradeMonitor
         /// 回復の後になってから分かった原因を知らせ、待ち終えたものを片づける。
         public List<MonEvent> TakeLateCauses(DateTime now)
         {
-            var outp = new List<MonEvent>();
+            var events = new List<MonEvent>();
             List<string> done = null;
             foreach (var kv in _pending)
             {
@@ -362,12 +362,12 @@ namespace CopyTradeMonitor
                         else p.Found = false;   // つないですぐ切れただけ：待ちのまま
                     }
                 }
-                if (send) outp.Add(LateEvent(kv.Key, p, now));
+                if (send) events.Add(LateEvent(kv.Key, p, now));
                 else if ((now - p.RecoveredAt.Value).TotalMinutes <= LateMinutes) continue;
                 (done ?? (done = new List<string>())).Add(kv.Key);
             }
             if (done != null) foreach (var k in done) _pending.Remove(k);
-            return outp;
+            return events;
         }
         private MonEvent LateEvent(string login, Pending p, DateTime now)
         {

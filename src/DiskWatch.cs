@@ -67,7 +67,7 @@ namespace CopyTradeMonitor
         // 読んだ空きを渡して判定し、通知を返す
         public List<MonEvent> Update(List<DiskSample> samples, DateTime now)
         {
-            List<MonEvent> out_ = new List<MonEvent>();
+            List<MonEvent> events = new List<MonEvent>();
             List<DiskView> nv = new List<DiskView>();
             HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             double lowCrit = Math.Min(CritGb, WarnGb);
@@ -86,19 +86,19 @@ namespace CopyTradeMonitor
                     if (lvl > 0)
                     {
                         st.Level = lvl; st.Acked = false; st.Since = now; st.Last = now;
-                        out_.Add(LowEvent(s.Root, freeG, totalG, lvl, false, st, now));
+                        events.Add(LowEvent(s.Root, freeG, totalG, lvl, false, st, now));
                     }
                 }
                 else if (freeG >= WarnGb + MarginGb)
                 {
                     // 回復（通常へ戻ったときだけ鳴らす）
-                    out_.Add(OkEvent(s.Root, freeG, st, now));
+                    events.Add(OkEvent(s.Root, freeG, st, now));
                     st.Level = 0; st.Acked = false;
                 }
                 else if (lvl == 2 && st.Level == 1)
                 {
                     st.Level = 2; st.Acked = false; st.Last = now;
-                    out_.Add(LowEvent(s.Root, freeG, totalG, 2, false, st, now));
+                    events.Add(LowEvent(s.Root, freeG, totalG, 2, false, st, now));
                 }
                 else if (st.Level == 2 && freeG >= lowCrit + MarginGb)
                 {
@@ -111,13 +111,13 @@ namespace CopyTradeMonitor
                     if ((now - st.Last).TotalMinutes >= span)
                     {
                         st.Last = now;
-                        out_.Add(LowEvent(s.Root, freeG, totalG, st.Level, true, st, now));
+                        events.Add(LowEvent(s.Root, freeG, totalG, st.Level, true, st, now));
                     }
                 }
                 nv.Add(new DiskView { Root = s.Root, FreeGb = freeG, TotalGb = totalG, Level = st.Level, Acked = st.Acked });
             }
             View = nv;
-            return out_;
+            return events;
         }
 
         // "C:\" → "C:"（通知の文に使う名前）
@@ -167,7 +167,7 @@ namespace CopyTradeMonitor
         // 指定のパスのドライブを読んで `DiskSample` にする（固定ドライブのみ）
         public static List<DiskSample> Read(IEnumerable<string> roots)
         {
-            List<DiskSample> outL = new List<DiskSample>();
+            List<DiskSample> samples = new List<DiskSample>();
             HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (string p in roots)
             {
@@ -181,11 +181,11 @@ namespace CopyTradeMonitor
                     string label = "";
                     try { label = d.VolumeLabel ?? ""; } catch (Exception) { }
                     if (label.IndexOf("Google Drive", StringComparison.OrdinalIgnoreCase) >= 0) continue;
-                    outL.Add(new DiskSample { Root = d.RootDirectory.FullName, Free = d.AvailableFreeSpace, Total = d.TotalSize });
+                    samples.Add(new DiskSample { Root = d.RootDirectory.FullName, Free = d.AvailableFreeSpace, Total = d.TotalSize });
                 }
                 catch (Exception) { }
             }
-            return outL;
+            return samples;
         }
 
         // パスのドライブ: "C:\"。UNC パスや読めないものは null

@@ -40,7 +40,7 @@ namespace CopyTradeMonitor
         const double LogStaleHours = 2;     // これより古いログ末尾では判定しない
 
         // 口座番号＋チケットで引くための辞書キー
-        static string TK(string account, string ticket) { return account + ":" + ticket; }
+        static string TicketKey(string account, string ticket) { return account + ":" + ticket; }
 
         static Dictionary<string, List<JTrade>> ByTicket(Dictionary<string, JTrade> map)
         {
@@ -56,7 +56,7 @@ namespace CopyTradeMonitor
         static JTrade FindTicket(Dictionary<string, JTrade> map, Dictionary<string, List<JTrade>> idx, string account, string ticket, DateTime near)
         {
             JTrade t;
-            if (!string.IsNullOrEmpty(account)) return map.TryGetValue(TK(account, ticket), out t) ? t : null;
+            if (!string.IsNullOrEmpty(account)) return map.TryGetValue(TicketKey(account, ticket), out t) ? t : null;
             List<JTrade> list;
             if (!idx.TryGetValue(ticket, out list)) return null;
             JTrade best = null;
@@ -450,7 +450,7 @@ namespace CopyTradeMonitor
                     {
                         var t = new JTrade { Terminal = terminal, TerminalName = terminalName, Platform = "MT4", Account = m.Groups[1].Value, Ticket = m.Groups[2].Value,
                             Side = m.Groups[3].Value, Lots = D(m.Groups[4].Value), Symbol = m.Groups[5].Value, OpenPrice = D(m.Groups[6].Value), OpenAt = at };
-                        map[TK(t.Account, t.Ticket)] = t;
+                        map[TicketKey(t.Account, t.Ticket)] = t;
                         // 約定から10秒より古い要求は捨てる
                         var openAt = at;
                         queue.RemoveAll(r => (openAt - r.At).TotalSeconds > Req4MatchSec);
@@ -484,7 +484,7 @@ namespace CopyTradeMonitor
                     // MT4: 決済記録（due close x / due stop out などいずれも）
                     var m = Rx4Close.Match(line);
                     JTrade t;
-                    if (m.Success && LineTime(line, day, out at) && map.TryGetValue(TK(m.Groups[1].Value, m.Groups[2].Value), out t))
+                    if (m.Success && LineTime(line, day, out at) && map.TryGetValue(TicketKey(m.Groups[1].Value, m.Groups[2].Value), out t))
                     {
                         t.ClosePrice = D(m.Groups[7].Value); t.CloseAt = at; t.CloseCount++;
                     }
@@ -522,7 +522,7 @@ namespace CopyTradeMonitor
                     // MT5: SL/TPの変更
                     var m = Rx5Modify.Match(line);
                     JTrade t;
-                    if (m.Success && map.TryGetValue(TK(m.Groups[1].Value, m.Groups[2].Value), out t))
+                    if (m.Success && map.TryGetValue(TicketKey(m.Groups[1].Value, m.Groups[2].Value), out t))
                     {
                         t.SL = D(m.Groups[3].Value); t.TP = D(m.Groups[4].Value);
                     }
@@ -572,10 +572,10 @@ namespace CopyTradeMonitor
             if (r != null && r.Position != null)
             {
                 JTrade t;
-                if (map.TryGetValue(TK(d.Account, r.Position), out t)) { t.ClosePrice = d.Price; t.CloseAt = d.At; t.CloseCount++; }
+                if (map.TryGetValue(TicketKey(d.Account, r.Position), out t)) { t.ClosePrice = d.Price; t.CloseAt = d.At; t.CloseCount++; }
                 return;
             }
-            map[TK(d.Account, d.Order)] = new JTrade { Terminal = terminal, TerminalName = terminalName, Platform = "MT5", Account = d.Account, Ticket = d.Order,
+            map[TicketKey(d.Account, d.Order)] = new JTrade { Terminal = terminal, TerminalName = terminalName, Platform = "MT5", Account = d.Account, Ticket = d.Order,
                 Side = d.Side, Lots = d.Lots, Symbol = d.Symbol, OpenPrice = d.Price, OpenAt = d.At,
                 SL = r != null ? r.SL : 0, TP = r != null ? r.TP : 0, SentAt = r != null ? (DateTime?)r.At : null };
         }

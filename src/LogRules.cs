@@ -57,7 +57,7 @@ namespace CopyTradeMonitor
 
         public LogRules(TerminalInfo t, int stallPerHour) { Terminal = t; StallPerHour = stallPerHour; }
 
-        string _fmt(LogRecord r)
+        string Format(LogRecord r)
         {
             string tm = r.Time.Length >= 8 ? r.Time.Substring(0, 8) : r.Time;
             return tm + "  " + r.Source + "  " + r.Msg;
@@ -65,14 +65,14 @@ namespace CopyTradeMonitor
 
         public DateTime Day = DateTime.Today;             // 日付が変わったら件数を捨てる
         public readonly List<string> RecentErrors = new List<string>(); // 今日のエラー行（最大 20）
-        void _resetDaily() { Day = DateTime.Today; Counts = new DailyCounts(); RecentErrors.Clear(); }
+        void ResetDaily() { Day = DateTime.Today; Counts = new DailyCounts(); RecentErrors.Clear(); }
 
         readonly Queue<DateTime> _stallTimes = new Queue<DateTime>();   // 送信停止の発生時刻（1 時間の窓）
         long _stallAlertHour = -1;                                       // 頻発通知を出した時刻の区分（1 時間単位）
 
         public List<MonEvent> Feed(LogRecord rec)
         {
-            if (DateTime.Today != Day) _resetDaily();
+            if (DateTime.Today != Day) ResetDaily();
             LastLine = DateTime.Now;
             var ev = new List<MonEvent>();
             if (rec.Source.Contains("Slave") || rec.Msg.Contains("[Slave]")) { Role = "Slave"; Slave(rec, ev); }
@@ -84,9 +84,9 @@ namespace CopyTradeMonitor
         {
             string msg = rec.Msg, k = "log-" + Terminal.Key;
 
-            if (msg.Contains(SlaveOpen))  { Counts.Open++;  ev.Add(MonEvent.Make(Level.Info, k + "-open", "コピー成立", _fmt(rec))); return; }
-            if (msg.Contains(SlaveClose)) { Counts.Close++; ev.Add(MonEvent.Make(Level.Info, k + "-close", "決済コピー", _fmt(rec))); return; }
-            if (msg.Contains(SlaveSkip))  { Counts.Skip++;  ev.Add(MonEvent.Make(Level.Info, k + "-skip", "コピー見送り", _fmt(rec))); return; }
+            if (msg.Contains(SlaveOpen))  { Counts.Open++;  ev.Add(MonEvent.Make(Level.Info, k + "-open", "コピー成立", Format(rec))); return; }
+            if (msg.Contains(SlaveClose)) { Counts.Close++; ev.Add(MonEvent.Make(Level.Info, k + "-close", "決済コピー", Format(rec))); return; }
+            if (msg.Contains(SlaveSkip))  { Counts.Skip++;  ev.Add(MonEvent.Make(Level.Info, k + "-skip", "コピー見送り", Format(rec))); return; }
 
             // ---- 送信停止（「マスターからの更新が途絶」＝マスター応答なし）----
             // 回復（途絶 N 秒）…正常回復の記録（Info）
@@ -94,18 +94,18 @@ namespace CopyTradeMonitor
             if (m.Success)
             {
                 double ss; if (double.TryParse(m.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out ss) && ss > Counts.MaxStallSec) Counts.MaxStallSec = ss;
-                ev.Add(MonEvent.Make(Level.Info, k + "-stallrec", "マスター応答なしから回復（スレーブが検知）", _fmt(rec)));
+                ev.Add(MonEvent.Make(Level.Info, k + "-stallrec", "マスター応答なしから回復（スレーブが検知）", Format(rec)));
                 return;
             }
             // 更新が途絶…Info。1 時間に StallPerHour 件で Warn
             if (msg.Contains(SlaveStall))
             {
                 Counts.Stall++;
-                DateTime now0 = DateTime.Now;
-                _stallTimes.Enqueue(now0);
-                while (_stallTimes.Count > 0 && (now0 - _stallTimes.Peek()).TotalSeconds > 3600) _stallTimes.Dequeue();
-                ev.Add(MonEvent.Make(Level.Info, k + "-stall", "マスター応答なし（スレーブが検知）", _fmt(rec)));
-                long hour = now0.Ticks / TimeSpan.TicksPerHour;
+                DateTime now = DateTime.Now;
+                _stallTimes.Enqueue(now);
+                while (_stallTimes.Count > 0 && (now - _stallTimes.Peek()).TotalSeconds > 3600) _stallTimes.Dequeue();
+                ev.Add(MonEvent.Make(Level.Info, k + "-stall", "マスター応答なし（スレーブが検知）", Format(rec)));
+                long hour = now.Ticks / TimeSpan.TicksPerHour;
                 if (_stallTimes.Count >= StallPerHour && _stallAlertHour != hour)
                 {
                     _stallAlertHour = hour;
@@ -117,21 +117,21 @@ namespace CopyTradeMonitor
             // 自端末の停止兆候…Warn
             if (SlaveSelfStall.IsMatch(msg))
             {
-                ev.Add(MonEvent.Make(Level.Warn, k + "-selfstall", "スレーブ端末の処理停止（" + Label + "）", _fmt(rec)));
+                ev.Add(MonEvent.Make(Level.Warn, k + "-selfstall", "スレーブ端末の処理停止（" + Label + "）", Format(rec)));
                 return;
             }
 
             // ---- 設定エラー・臨界（件数を積む）----
             foreach (var p in SlaveConfig)
             {
-                if (msg.Contains(p)) { Counts.Error++; RecentErrors.Insert(0, _fmt(rec)); if (RecentErrors.Count > 20) RecentErrors.RemoveAt(20); ev.Add(MonEvent.Make(Level.Critical, k + "-config-" + p, p.Trim('【', '】') + "（" + Label + "）", _fmt(rec))); return; }
+                if (msg.Contains(p)) { Counts.Error++; RecentErrors.Insert(0, Format(rec)); if (RecentErrors.Count > 20) RecentErrors.RemoveAt(20); ev.Add(MonEvent.Make(Level.Critical, k + "-config-" + p, p.Trim('【', '】') + "（" + Label + "）", Format(rec))); return; }
             }
             foreach (var p in SlaveCritical)
             {
-                if (msg.Contains(p)) { Counts.Error++; RecentErrors.Insert(0, _fmt(rec)); if (RecentErrors.Count > 20) RecentErrors.RemoveAt(20); ev.Add(MonEvent.Make(Level.Critical, k + "-crit-" + p, p.Trim('【', '】') + "（" + Label + "）", _fmt(rec))); return; }
+                if (msg.Contains(p)) { Counts.Error++; RecentErrors.Insert(0, Format(rec)); if (RecentErrors.Count > 20) RecentErrors.RemoveAt(20); ev.Add(MonEvent.Make(Level.Critical, k + "-crit-" + p, p.Trim('【', '】') + "（" + Label + "）", Format(rec))); return; }
             }
             // バーチャル決済の発動
-            if (msg.Contains(SlaveVirtual)) ev.Add(MonEvent.Make(Level.Warn, k + "-virtual", "バーチャル決済が発動（" + Label + "）", _fmt(rec)));
+            if (msg.Contains(SlaveVirtual)) ev.Add(MonEvent.Make(Level.Warn, k + "-virtual", "バーチャル決済が発動（" + Label + "）", Format(rec)));
         }
 
         // マスターログ：マスター送信停止の発生を警告
@@ -142,7 +142,7 @@ namespace CopyTradeMonitor
             Counts.MasterStall++;
             string w = m.Groups[1].Success ? m.Groups[1].Value : "?";
             ev.Add(MonEvent.Make(Level.Warn, "log-" + Terminal.Key + "-mstall", "マスター送信停止（" + Label + "）",
-                "マスターEAが " + w + " 秒間の送信停止を検知しました。原因はマスター側MT4/5の負荷です。重いEA・インジケーターの同居、VPSの負荷や一時停止を確認してください。\n" + _fmt(rec)));
+                "マスターEAが " + w + " 秒間の送信停止を検知しました。原因はマスター側MT4/5の負荷です。重いEA・インジケーターの同居、VPSの負荷や一時停止を確認してください。\n" + Format(rec)));
         }
     }
 }

@@ -570,9 +570,9 @@ namespace CopyTradeMonitor
         /// <summary>操作ログを読み、接続の記録に入れる。新しい行だけ。</summary>
         void PollJournals()
         {
-            List<LogTail> jones;
-            lock (_lock) jones = Config.read_logs ? new List<LogTail>(_journals.Values) : new List<LogTail>();
-            foreach (LogTail j in jones)
+            List<LogTail> journals;
+            lock (_lock) journals = Config.read_logs ? new List<LogTail>(_journals.Values) : new List<LogTail>();
+            foreach (LogTail j in journals)
             {
                 try
                 {

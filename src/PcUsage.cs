@@ -92,8 +92,8 @@ namespace CopyTradeMonitor
             long idle, kernel, user;
             if (!GetSystemTimes(out idle, out kernel, out user)) return null;
 
-            long other1, other2, avail, tot;
-            if (!SysMem.Read(out other1, out other2, out avail, out tot) || tot <= 0) return null;
+            long used, limit, avail, tot;
+            if (!SysMem.Read(out used, out limit, out avail, out tot) || tot <= 0) return null;
             return new PcSample { At = DateTime.Now, Idle = idle, Kernel = kernel, User = user,
                 MemTotalMB = tot, MemAvailMB = avail,
                 Procs = Processes() ?? new Dictionary<int, ProcRaw>() };

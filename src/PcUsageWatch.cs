@@ -17,7 +17,7 @@ namespace CopyTradeMonitor
         public int MemMinutes = 5;
 
         // 使用率内訳で自分自身だと分かるように名前を入れ替える行の PID
-        public int SelfPid = Me;
+        public int SelfPid = CurrentPid;
         public const int RepeatMinutes = 60;
         public const int Margin = 5;
 
@@ -149,10 +149,10 @@ namespace CopyTradeMonitor
                     Tick mb = BaseTick(s.At, MemMinutes);
                     if (mb != null)
                     {
-                        double ss = 0; int nn = 0;
+                        double sum = 0; int count = 0;
                         foreach (var x in _ticks)
-                            if (x.At > mb.At) { ss += x.Mem; nn++; }
-                        if (nn > 0) Judge(_mem, ss / nn, false, s, nameOf, ev);
+                            if (x.At > mb.At) { sum += x.Mem; count++; }
+                        if (count > 0) Judge(_mem, sum / count, false, s, nameOf, ev);
                     }
                 }
             }
@@ -348,8 +348,8 @@ namespace CopyTradeMonitor
         private readonly List<Snap> _snaps = new List<Snap>();
         private readonly Alarm _cpu = new Alarm(), _mem = new Alarm();
 
-        private static readonly int Me = GetMe();
-        private static int GetMe()
+        private static readonly int CurrentPid = GetCurrentPid();
+        private static int GetCurrentPid()
         {
             using (var p = Process.GetCurrentProcess()) return p.Id;
         }

@@ -123,8 +123,8 @@ namespace CopyTradeMonitor
                 if (_missSince == null) _missSince = now;
                 _staleSince = null;
                 if (now < HoldMissingUntil && State == "unknown") return ev;
-                double onMemChecked = (now - _missSince.Value).TotalSeconds;
-                if (onMemChecked >= MissingHold && Alerted != "missing")
+                double missingAge = (now - _missSince.Value).TotalSeconds;
+                if (missingAge >= MissingHold && Alerted != "missing")
                 {
                     State = "missing";
                     Alerted = "missing";

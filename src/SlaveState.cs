@@ -238,7 +238,7 @@ namespace CopyTradeMonitor {
                 return "口座 " + tail.Replace("_", " magic ");
             }
         }
-        private string WhoS { get { return "スレーブ " + Who; } }
+        private string SlaveWho { get { return "スレーブ " + Who; } }
         private string ShortWho {
             get {
                 if (Info == null) return Who;
@@ -363,7 +363,7 @@ namespace CopyTradeMonitor {
                 if (!_mapReadAlerted && (now - _mapReadSince.Value).TotalSeconds >= MapReadHold) {
                     _mapReadAlerted = true;
                     _stateAlerted = true;
-                    ev.Add(MonEvent.Make(Level.Critical, "slave-mapread-" + Name, p.StateText + "（" + WhoS + "）",
+                    ev.Add(MonEvent.Make(Level.Critical, "slave-mapread-" + Name, p.StateText + "（" + SlaveWho + "）",
                         "EA が対応表（どのマスターのポジションをどれにコピーしたかの記録）のファイルを " + MapReadHold + " 秒以上開けないため、新規のコピーと決済のコピーを止めています。開けるようになれば、EA が読み直してコピーを自動で再開します。"));
                 }
             }
@@ -375,7 +375,7 @@ namespace CopyTradeMonitor {
                 if (!_masterCodeAlerted && (now - _masterCodeSince.Value).TotalSeconds >= StaleHold) {
                     _masterCodeAlerted = true;
                     _stateAlerted = true;
-                    ev.Add(MonEvent.Make(Level.Warn, "slave-state-" + Name + "-" + code, p.StateText + "（" + WhoS + "）", StateAdvice(code)));
+                    ev.Add(MonEvent.Make(Level.Warn, "slave-state-" + Name + "-" + code, p.StateText + "（" + SlaveWho + "）", StateAdvice(code)));
                 }
             }
             if (code != _lastCode) {
@@ -383,9 +383,9 @@ namespace CopyTradeMonitor {
                 if (code != 9 && code != MapReadCode && !masterCode) {
                     if (code == 0) {
                         if (fromHours) {
-                            ev.Add(MonEvent.Make(Level.Info, "slave-hours-" + Name, "稼働時間に入りました（" + WhoS + "）", "タイムフィルターの稼働時間内になり、コピーを再開しました。"));
+                            ev.Add(MonEvent.Make(Level.Info, "slave-hours-" + Name, "稼働時間に入りました（" + SlaveWho + "）", "タイムフィルターの稼働時間内になり、コピーを再開しました。"));
                         } else if (_stateAlerted) {
-                            var ok = MonEvent.Make(Level.Ok, "slave-state-" + Name, "稼働再開（" + WhoS + "）", "正常に戻りました。");
+                            var ok = MonEvent.Make(Level.Ok, "slave-state-" + Name, "稼働再開（" + SlaveWho + "）", "正常に戻りました。");
                             ok.RecoverFromMaster = _lastCode == 1 || _lastCode == 2;
                             ev.Add(ok);
                         }
@@ -394,14 +394,14 @@ namespace CopyTradeMonitor {
                         _basketNotified = false;
                         _closeWaitNoted = false;
                     } else if (code == 8 && !WarnOutOfHours) {
-                        ev.Add(MonEvent.Make(Level.Info, "slave-hours-" + Name, p.StateText + "（" + WhoS + "）", StateAdvice(8)));
+                        ev.Add(MonEvent.Make(Level.Info, "slave-hours-" + Name, p.StateText + "（" + SlaveWho + "）", StateAdvice(8)));
                     } else {
                         _stateAlerted = true;
                         bool dailyStop = code == 4 || code == 5;
                         bool basketStop = code == 10;
                         if ((!dailyStop || code != _stopNotified) && (!basketStop || !_basketNotified))
                             ev.Add(MonEvent.Make(code == 6 || code == 7 ? Level.Critical : Level.Warn, "slave-state-" + Name + "-" + code,
-                                p.StateText + "（" + WhoS + "）", StateAdvice(code)));
+                                p.StateText + "（" + SlaveWho + "）", StateAdvice(code)));
                         if (dailyStop) _stopNotified = code;
                         if (basketStop) _basketNotified = true;
                     }
@@ -537,7 +537,7 @@ namespace CopyTradeMonitor {
 
             if (_lastSkip >= 0 && p.CntSkip > _lastSkip) {
                 int n = p.CntSkip - _lastSkip;
-                var e = MonEvent.Make(Level.Info, "slave-skip-" + Name, "コピー見送り" + (n > 1 ? " " + n + "件" : "") + "（" + WhoS + "）",
+                var e = MonEvent.Make(Level.Info, "slave-skip-" + Name, "コピー見送り" + (n > 1 ? " " + n + "件" : "") + "（" + SlaveWho + "）",
                     (p.SkipText.Length > 0 ? p.SkipText : "理由は分かりません（EAが理由を送らない版です）") + "\nEA 起動からの見送り " + p.CntSkip + " 件");
                 BrokerCause bc = BrokerCause.Classify(p.SkipText);
                 if (bc != null) {
@@ -554,7 +554,7 @@ namespace CopyTradeMonitor {
 
             if (_lastVirtual >= 0 && p.CntVirtual > _lastVirtual) {
                 int n = p.CntVirtual - _lastVirtual;
-                ev.Add(MonEvent.Make(Level.Warn, "slave-virtual-" + Name, "バーチャル決済が発動" + (n > 1 ? " " + n + "件" : "") + "（" + WhoS + "）",
+                ev.Add(MonEvent.Make(Level.Warn, "slave-virtual-" + Name, "バーチャル決済が発動" + (n > 1 ? " " + n + "件" : "") + "（" + SlaveWho + "）",
                     (p.VirtualText.Length > 0 ? p.VirtualText : "内容は分かりません（EAが内容を送らない版です）") + "\nEA 起動からのバーチャル決済 " + p.CntVirtual + " 件"));
             }
             _lastVirtual = p.CntVirtual;
@@ -573,7 +573,7 @@ namespace CopyTradeMonitor {
                     if (n > 1 || ticket == null) _waitMarkAll = true;
                     bool favorable = p.WarnText.Contains("有利価格");
                     ev.Add(MonEvent.Make(Level.Info, "slave-wait-" + Name,
-                        (favorable ? "有利価格を待っています" : "コピー待機") + (n > 1 ? " " + n + "件" : "") + "（" + WhoS + "）",
+                        (favorable ? "有利価格を待っています" : "コピー待機") + (n > 1 ? " " + n + "件" : "") + "（" + SlaveWho + "）",
                         p.WarnText + more + (favorable ? "\n有利価格待ちの設定どおりの動きです。価格が届けばコピーします（届かないままマスターが決済すれば、コピーしません）。" : "")));
                 } else {
                     BrokerCause bc = BrokerCause.Classify(p.WarnText);
@@ -707,14 +707,14 @@ namespace CopyTradeMonitor {
                         title = "スレーブ側で先に決済（" + Who + "・" + missing + " 件）";
                         body = ManualCloseText(manual, missing) + "\n（" + BehindSeconds + " 秒以上この状態が続いています）";
                     } else if (linked) {
-                        title = "コピーが追いついていない（" + WhoS + (manual.Count > 0 ? "・スレーブ側で決済 " + manual.Count + " 件" : "") + "）";
+                        title = "コピーが追いついていない（" + SlaveWho + (manual.Count > 0 ? "・スレーブ側で決済 " + manual.Count + " 件" : "") + "）";
                         body = string.Format("コピーされていないマスターのポジションが {0} 件あり、{1} 秒以上続いています（見送り・有利価格待ち・スレーブの SL/TP での決済・監視を始める前からのものは数えていません）。", missing, BehindSeconds);
                         if (manual.Count > 0)
                             body = body + "\n" + ManualCloseText(manual, missing) + "\n残りの " + (missing - manual.Count) + " 件は、証拠金・エラー・スレーブの MT4/5 を確認してください。";
                         else
                             body += "証拠金・エラー・スレーブの MT4/5 を確認してください。";
                     } else {
-                        title = "コピーが追いついていない（" + WhoS + "）";
+                        title = "コピーが追いついていない（" + SlaveWho + "）";
                         body = string.Format("マスター {0} 件に対してスレーブ {1} 件の状態が {2} 秒以上続いています。見送り（フィルター・証拠金・有効期限）・スレーブ側での手動決済・エラーを確認してください。", p.MasterPos, p.SlavePos, BehindSeconds);
                     }
                     ev.Add(MonEvent.Make(Level.Warn, "slave-behind-" + Name, title, body));
@@ -738,7 +738,7 @@ namespace CopyTradeMonitor {
                 if (total <= -LossAlert) {
                     if (!_lossAlerted) {
                         _lossAlerted = true;
-                        ev.Add(MonEvent.Make(Level.Warn, "slave-loss-" + Name, "本日損益がしきい値以下（" + WhoS + "）",
+                        ev.Add(MonEvent.Make(Level.Warn, "slave-loss-" + Name, "本日損益がしきい値以下（" + SlaveWho + "）",
                             string.Format("本日損益 {0:+#,0;-#,0;0}（確定 {1:+#,0;-#,0;0}／含み {2:+#,0;-#,0;0}）が、設定したしきい値 -{3:#,0} 以下になりました。",
                                 total, p.Realized, p.Floating, LossAlert)));
                     }

@@ -88,21 +88,21 @@ namespace CopyTradeMonitor
         {
             if (string.IsNullOrEmpty(key)) return null;
             if (key == "proc-down" || key == "proc-recover") return "proc";
-            string[] opens = { "shm-missing-", "shm-dead-", "shm-stale-", "shm-recover-" };
-            foreach (string o in opens)
+            string[] shmPrefixes = { "shm-missing-", "shm-dead-", "shm-stale-", "shm-recover-" };
+            foreach (string o in shmPrefixes)
                 if (key.StartsWith(o, StringComparison.Ordinal)) return "shm:" + key.Substring(o.Length);
-            string[] slavopens = { "slave-missing-", "slave-back-" };
-            foreach (string o in slavopens)
+            string[] targetPrefixes = { "slave-missing-", "slave-back-" };
+            foreach (string o in targetPrefixes)
                 if (key.StartsWith(o, StringComparison.Ordinal)) return "slave-target:" + key.Substring(o.Length);
             // 状態コードの異常（slave-state-名前-コード）と、その回復（slave-state-名前）を同じ主題にする
             int cut = key.LastIndexOf('-'), code;
             if (key.StartsWith("slave-state-", StringComparison.Ordinal) && cut > "slave-state-".Length && int.TryParse(key.Substring(cut + 1), out code))
                 key = key.Substring(0, cut);
-            string[] sopens = { "slave-stale-", "slave-recover-", "slave-error-", "slave-mapread-", "slave-state-", "slave-deinit-" };
-            foreach (string o in sopens)
+            string[] slavePrefixes = { "slave-stale-", "slave-recover-", "slave-error-", "slave-mapread-", "slave-state-", "slave-deinit-" };
+            foreach (string o in slavePrefixes)
                 if (key.StartsWith(o, StringComparison.Ordinal)) return "slave:" + key.Substring(o.Length);
-            string[] dopens = { "pc-disk-low-", "pc-disk-crit-", "pc-disk-ok-" };
-            foreach (string o in dopens)
+            string[] diskPrefixes = { "pc-disk-low-", "pc-disk-crit-", "pc-disk-ok-" };
+            foreach (string o in diskPrefixes)
                 if (key.StartsWith(o, StringComparison.Ordinal)) return "disk:" + key.Substring(o.Length);
             return null;
         }

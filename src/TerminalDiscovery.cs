@@ -149,14 +149,14 @@ namespace CopyTradeMonitor
         {
             var list = new List<string>();
             if (TestBase) return list;
-            string base_ = NormalizeDir(BaseDir);
+            string baseDir = NormalizeDir(BaseDir);
             foreach (int pid in pids) {
                 try {
                     string path = ImagePath(pid);
                     if (path == null) continue;
                     string data = NormalizeDir(Path.GetDirectoryName(path));
                     if (data.Length == 0 || list.Contains(data)) continue;
-                    if (data.StartsWith(base_, StringComparison.OrdinalIgnoreCase)) continue;   // 通常の保存場所
+                    if (data.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase)) continue;   // 通常の保存場所
                     if (LooksLikeDataDir(data)) list.Add(data);
                 } catch (Exception) { }   // 他プロセスのパス取得は失敗し得る
             }
