@@ -52,7 +52,7 @@ namespace CopyTradeMonitor
             return events;
         }
 
-        // 口座の名乗り（nick が無ければ登録の口座名、それも無ければ口座番号）＋平台
+        // 口座の名乗り（nick が無ければ登録の口座名、それも無ければ口座番号）＋MT4/MT5
         internal static string LabelOf(BrokerCause c, Func<string, string> brokerOf)
         {
             string nick = (string.IsNullOrEmpty(c.Nick) ? (brokerOf == null ? "" : (brokerOf(c.Login) ?? "")) : c.Nick) ?? "";

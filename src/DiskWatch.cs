@@ -107,7 +107,7 @@ namespace CopyTradeMonitor
                 }
                 else
                 {
-                    int span = st.Level == 2 ? DiskWatch.CritRepeatMinutes : DiskWatch.WarnRepeatMinutes;
+                    int span = st.Level == 2 ? CritRepeatMinutes : WarnRepeatMinutes;
                     if ((now - st.Last).TotalMinutes >= span)
                     {
                         st.Last = now;
@@ -129,17 +129,17 @@ namespace CopyTradeMonitor
         // "C:\" → "C"（通知のキーに使う頭文字）
         static string KeyOf(string root)
         {
-            return DiskWatch.NameOf(root).TrimEnd(':');
+            return NameOf(root).TrimEnd(':');
         }
 
         MonEvent LowEvent(string root, double free, double total, int level, bool repeat, St s, DateTime now)
         {
-            string drv = DiskWatch.NameOf(root);
-            string head = level == 2 ? "ディスクの空きがほとんどありません（" + drv + " 残り " + DiskWatch.Gb(free) + "）"
-                : "ディスクの空きが少なくなっています（" + drv + " 残り " + DiskWatch.Gb(free) + "）";
-            string body = drv + " ドライブの空きが " + DiskWatch.Gb(free) + " です（全体 " + DiskWatch.Gb(total) + "・"
+            string drv = NameOf(root);
+            string head = level == 2 ? "ディスクの空きがほとんどありません（" + drv + " 残り " + Gb(free) + "）"
+                : "ディスクの空きが少なくなっています（" + drv + " 残り " + Gb(free) + "）";
+            string body = drv + " ドライブの空きが " + Gb(free) + " です（全体 " + Gb(total) + "・"
                 + (level == 2 ? "異常" : "注意") + "のしきい値 "
-                + DiskWatch.Th(level == 2 ? Math.Min(CritGb, WarnGb) : WarnGb) + "）。";
+                + Th(level == 2 ? Math.Min(CritGb, WarnGb) : WarnGb) + "）。";
             if (repeat) body += "少ない状態が " + AliveWords.Dur(now - s.Since) + " 続いています。";
             if (level == 2) body += "空きが無くなると、MT4/5 がログや取引の記録を書けなくなり、止まることがあります。";
             return MonEvent.Make(level == 2 ? Level.Critical : Level.Warn,
@@ -148,10 +148,9 @@ namespace CopyTradeMonitor
 
         MonEvent OkEvent(string root, double free, St s, DateTime now)
         {
-            string drv = DiskWatch.NameOf(root);
-            Level lvl = Level.Ok; string key = "pc-disk-ok-" + KeyOf(root);
-            string head = "ディスクの空きが戻りました（" + drv + " 残り " + DiskWatch.Gb(free) + "）";
-            return MonEvent.Make(lvl, key, head, drv + " ドライブの空きが " + DiskWatch.Gb(free) + " に戻りました（少なかったのは約 "
+            string drv = NameOf(root);
+            string head = "ディスクの空きが戻りました（" + drv + " 残り " + Gb(free) + "）";
+            return MonEvent.Make(Level.Ok, "pc-disk-ok-" + KeyOf(root), head, drv + " ドライブの空きが " + Gb(free) + " に戻りました（少なかったのは約 "
                 + AliveWords.Dur(now - s.Since) + "）。");
         }
 
@@ -171,7 +170,7 @@ namespace CopyTradeMonitor
             HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (string p in roots)
             {
-                string r = DiskWatch.RootOf(p);
+                string r = RootOf(p);
                 if (r == null || !seen.Add(r)) continue;
                 try
                 {

@@ -284,8 +284,8 @@ namespace CopyTradeMonitor
             // 行ごとにピップスの大きさを決め、表に出ている銘柄ごとに記録する
             foreach (var row in result.Rows)
             {
-                row.Pip = LogCompare.PipSize(row.Symbol, pipOverrides);
-                var core = LogCompare.SymbolCore(row.Symbol);
+                row.Pip = PipSize(row.Symbol, pipOverrides);
+                var core = SymbolCore(row.Symbol);
                 if (core.Length > 0 && !result.PipSizes.ContainsKey(core)) result.PipSizes[core] = row.Pip;
             }
             result.Rows.Sort((a, b) => b.At.CompareTo(a.At));
@@ -620,12 +620,11 @@ namespace CopyTradeMonitor
             {
                 DateTime t;
                 if (!LineTime(lines[i], day, out t)) continue;
-                if (t > logEnd) { logEnd = t; break; }
+                if (t > logEnd) logEnd = t;
                 break;
             }
-            foreach (var raw in lines)
+            foreach (var line in lines)
             {
-                var line = raw;
                 if (line.IndexOf("MT_Sync_", StringComparison.Ordinal) >= 0)
                 {
                     var m = RxSync.Match(line);

@@ -193,7 +193,7 @@ namespace CopyTradeMonitor
                 return lines;
             }
 
-            string text = LogTail.DecodeText(buf, begin, lastNL - begin, utf16);
+            string text = DecodeText(buf, begin, lastNL - begin, utf16);
             var parts = text.Split('\n');
             for (int i = 0; i < parts.Length - 1; i++) {
                 string t = parts[i].TrimEnd('\r');

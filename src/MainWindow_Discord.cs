@@ -279,7 +279,7 @@ namespace CopyTradeMonitor
         private UIElement BuildThresholds(bool mirror)
         {
             var panel = new StackPanel { Margin = new Thickness(0, 4, 0, 0) };
-            panel.Children.Add(Hint(mirror ? "画面の表示と Discord 通知の両方に使います。" : "画面の表示と Discord 通知の両方に使います。"));
+            panel.Children.Add(Hint("画面の表示と Discord 通知の両方に使います。"));
 
             var box = new StackPanel();
             var staleBox = Tb();

@@ -258,7 +258,7 @@ namespace CopyTradeMonitor
             foreach (string key in _journals.Keys) if (!wantedJ.Contains(key)) deadJ.Add(key);
             foreach (string key in deadJ) _journals.Remove(key);
 
-            // スレーブの稼働状況（MT_Slave_<口座番号>_<magic番号>）
+            // スレーブの稼働状況（MT_SlaveStatus_<口座番号>_<magic番号>）
             List<string> deadTargets = new List<string>();
             foreach (string entry in _slaveTargets.Keys) if (!cfg.slave_accounts.Contains(entry)) deadTargets.Add(entry);
             foreach (string entry in deadTargets) _slaveTargets.Remove(entry);

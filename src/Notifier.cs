@@ -98,7 +98,10 @@ namespace CopyTradeMonitor
             bool pr, pm;
             if (IsPosition(ev)) { pr = cfg.notify_position_change; pm = cfg.mail_notify_position_change; }
             else if (IsMtWindow(ev)) { pr = cfg.notify_mt_window; pm = false; }
-            else { bool si; if (IsSlaveInfo(ev, cfg, out si)) { pr = si; pm = false; } else { bool lo; if (IsPcLoad(ev, cfg, out lo)) { pr = lo; pm = false; } else { if (IsDailyAlive(ev)) { pr = cfg.notify_daily_alive; pm = false; } else { if (!IsAbnormal(ev)) return false; pr = cfg.notify_abnormal; pm = cfg.mail_notify_abnormal; } } } }
+            else if (IsSlaveInfo(ev, cfg, out bool si)) { pr = si; pm = false; }
+            else if (IsPcLoad(ev, cfg, out bool lo)) { pr = lo; pm = false; }
+            else if (IsDailyAlive(ev)) { pr = cfg.notify_daily_alive; pm = false; }
+            else { if (!IsAbnormal(ev)) return false; pr = cfg.notify_abnormal; pm = cfg.mail_notify_abnormal; }
             if (!MailEnabled) pm = false; // メール送信は丸ごと無効
             if (!pr && !pm) return false; // この通知はしない設定 — 記録にも残さない
             if ((ev.Level == Level.Critical || ev.Level == Level.Warn) && !force)
@@ -330,7 +333,7 @@ namespace CopyTradeMonitor
                 List<Item> batch = null;
                 try
                 {
-                  lock (_lock)
+                    lock (_lock)
                     {
                         if (_draining)
                         {

@@ -203,10 +203,10 @@ namespace CopyTradeMonitor {
             foreach (SlaveCloseNote cn in list) {
                 if (++n > 5) { sb.Append("\n・ほか " + (list.Count - 5) + " 件"); break; }
                 ShmClose c = cn.Close;
-                string at = cn.MasterTicket ?? "";
+                string masterTicket = cn.MasterTicket ?? "";
                 sb.Append("\n・" + cn.At.ToString("HH:mm:ss") + " 決済 " + c.Symbol + " " + c.SideJp
                     + " ロット" + c.Lots.ToString("0.##") + " " + ShmReader.Px(c.OpenPrice) + "→" + ShmReader.Px(c.ClosePrice)
-                    + "（スレーブ #" + c.Ticket + (at.Length > 0 ? " ← マスター #" + at : "") + "）");
+                    + "（スレーブ #" + c.Ticket + (masterTicket.Length > 0 ? " ← マスター #" + masterTicket : "") + "）");
             }
             return sb.ToString();
         }

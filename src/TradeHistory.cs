@@ -132,8 +132,8 @@ namespace CopyTradeMonitor
         static DateTime? LineTime(string line)
         {
             if (line.IndexOf("\"IsOpen\":true", StringComparison.Ordinal) >= 0) return null;
-            var kind = Field(line, "STicket").Length > 0;
-            return TradeRecord.P(Field(line, kind ? "SCloseAt" : "MCloseAt")) ?? TradeRecord.P(Field(line, kind ? "SOpenAt" : "MOpenAt")) ?? DateTime.MinValue;
+            var hasSlave = Field(line, "STicket").Length > 0;
+            return TradeRecord.P(Field(line, hasSlave ? "SCloseAt" : "MCloseAt")) ?? TradeRecord.P(Field(line, hasSlave ? "SOpenAt" : "MOpenAt")) ?? DateTime.MinValue;
         }
 
         // 決済の時刻（なければ建てた時刻）。保有中は null
@@ -229,11 +229,10 @@ namespace CopyTradeMonitor
                 var latest = new Dictionary<string, string>();
 
                 var start = DateTime.Today;
-                var dir = _dir;
-                DateTime since0 = new DateTime(start.Year, DateTime.Today.Month, 1);     // 今月の初日
+                DateTime monthStart = new DateTime(start.Year, start.Month, 1);     // 今月の初日
                 for (var ago = LoadMonths - 1; ago >= 0; ago--)
                 {
-                    var path = FileFor(since0.AddMonths(-ago));
+                    var path = FileFor(monthStart.AddMonths(-ago));
                     if (!File.Exists(path)) continue;
                     try
                     {
@@ -248,8 +247,8 @@ namespace CopyTradeMonitor
                 }
 
                 // 読んだ月より古いファイルがあれば、そこから先は読んでいない
-                foreach (var path in Directory.Exists(dir) ? Directory.GetFiles(dir, "trades_*.jsonl") : new string[0])
-                    if (string.CompareOrdinal(Path.GetFileName(path), Path.GetFileName(FileFor(since0.AddMonths(-2)))) < 0) { _coveredFrom = since0.AddMonths(-2); break; }
+                foreach (var path in Directory.Exists(_dir) ? Directory.GetFiles(_dir, "trades_*.jsonl") : new string[0])
+                    if (string.CompareOrdinal(Path.GetFileName(path), Path.GetFileName(FileFor(monthStart.AddMonths(-2)))) < 0) { _coveredFrom = monthStart.AddMonths(-2); break; }
 
                 var loaded = new List<TradeRecord>();
                 var kept = 0;
@@ -272,7 +271,7 @@ namespace CopyTradeMonitor
 
                 // 移し替えたファイルがあれば、読んだ中でいちばん古い時刻から先だけが揃っている
                 var split = false;
-                if (Directory.Exists(dir)) foreach (var path in Directory.GetFiles(dir, "trades_*.jsonl"))
+                if (Directory.Exists(_dir)) foreach (var path in Directory.GetFiles(_dir, "trades_*.jsonl"))
                     if (Path.GetFileNameWithoutExtension(path).IndexOf('.') >= 0) { split = true; break; }
                 if (split)
                 {
