@@ -8,7 +8,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using System.Web.Script.Serialization;
-using WF=System.Windows.Forms;
+using Forms=System.Windows.Forms;
 
 namespace CopyTradeMonitor
 {
@@ -24,7 +24,7 @@ namespace CopyTradeMonitor
         const int QuitWaitMs=6500;
         readonly Monitor _mon;
         readonly DispatcherTimer _timer;
-        WF.NotifyIcon _tray;
+        Forms.NotifyIcon _tray;
         string _trayLevel="";
         bool _quitting=false;
 

@@ -8,15 +8,8 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Application = System.Windows.Application;
 using Binding = System.Windows.Data.Binding;
 using Brushes = System.Windows.Media.Brushes;
-using Clipboard = System.Windows.Clipboard;
-using Control = System.Windows.Controls.Control;
-using IDataObject = System.Windows.IDataObject;
-using MessageBox = System.Windows.MessageBox;
-using TabControl = System.Windows.Controls.TabControl;
-using UserControl = System.Windows.Controls.UserControl;
 
 namespace CopyTradeMonitor
 {

@@ -7,14 +7,8 @@ using System.Web.Script.Serialization;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using WinColor = System.Windows.Media.Color;
-using DrawColor = System.Drawing.Color;
-using Panel = System.Windows.Controls.Panel;
-using Button = System.Windows.Controls.Button;
 using TextBox = System.Windows.Controls.TextBox;
-using CheckBox = System.Windows.Controls.CheckBox;
 using Brushes = System.Windows.Media.Brushes;
-using Clipboard = System.Windows.Forms.Clipboard;
 
 namespace CopyTradeMonitor
 {

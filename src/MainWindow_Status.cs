@@ -8,8 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using GDI = System.Drawing;
-using WForms = System.Windows.Forms;
 
 namespace CopyTradeMonitor
 {
