@@ -102,13 +102,13 @@ namespace CopyTradeMonitor
             try
             {
                 Snapshot s = _mon.GetSnapshot();
-                var macs = new HashSet<string>(s.Accounts);
-                var sls = new HashSet<string>();
+                var masterAccounts = new HashSet<string>(s.Accounts);
+                var slaveLogins = new HashSet<string>();
                 foreach (SlaveView v in s.Slaves)
-                    if (v.Info != null && !string.IsNullOrEmpty(v.Info.Login)) sls.Add(v.Info.Login);
+                    if (v.Info != null && !string.IsNullOrEmpty(v.Info.Login)) slaveLogins.Add(v.Info.Login);
                 var live = new List<ComparePair>();
                 foreach (ComparePair pr in pairs)
-                    if (macs.Contains(pr.Master) && (pr.SlaveAccount.Length == 0 || sls.Contains(pr.SlaveAccount)))
+                    if (masterAccounts.Contains(pr.Master) && (pr.SlaveAccount.Length == 0 || slaveLogins.Contains(pr.SlaveAccount)))
                         live.Add(pr);
                 if (live.Count > 0) pairs = live;
             }
@@ -172,9 +172,9 @@ namespace CopyTradeMonitor
             var notes = new List<string>(res.Notes);
             if (res.PipSizes.Count > 0)
             {
-                var li = new List<string>();
-                foreach (var kv in res.PipSizes) li.Add(kv.Key + "＝" + kv.Value.ToString("0.#####"));
-                notes.Insert(0, "1pip の大きさ（銘柄名から自動）：" + string.Join("、", li.ToArray())
+                var pipTexts = new List<string>();
+                foreach (var kv in res.PipSizes) pipTexts.Add(kv.Key + "＝" + kv.Value.ToString("0.#####"));
+                notes.Insert(0, "1pip の大きさ（銘柄名から自動）：" + string.Join("、", pipTexts.ToArray())
                               + "　※違う場合は config.json の pip_sizes で指定できます（例 {\"BTCUSD\":10}）");
             }
             _cmpNote.Text = string.Join("\n", notes.ToArray());
@@ -182,40 +182,40 @@ namespace CopyTradeMonitor
             _cmpNote.Visibility = notes.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
 
             // ---- 図（古→新の順。グラフは左から読む） ----
-            var dps = rows.FindAll(delegate(CompareRow r) { return r.DiffPips.HasValue; });
-            dps.Reverse();
-            var names = new double[dps.Count];
-            var cumM = new double[dps.Count]; var cumS = new double[dps.Count];
-            var notesD = new string[dps.Count];
-            double mm = 0, ss = 0; int worse = 0, better = 0;
-            for (int i = 0; i < dps.Count; i++)
+            var diffRows = rows.FindAll(delegate(CompareRow r) { return r.DiffPips.HasValue; });
+            diffRows.Reverse();
+            var diffs = new double[diffRows.Count];
+            var cumM = new double[diffRows.Count]; var cumS = new double[diffRows.Count];
+            var notesD = new string[diffRows.Count];
+            double masterTotal = 0, slaveTotal = 0; int worse = 0, better = 0;
+            for (int i = 0; i < diffRows.Count; i++)
             {
-                CompareRow r = dps[i];
-                names[i] = r.DiffPips.Value;
-                mm += r.MasterPips.Value; ss += r.SlavePips.Value;
-                cumM[i] = Math.Round(mm, 2); cumS[i] = Math.Round(ss, 2);
-                if (names[i] < -0.05) worse++; else if (names[i] > 0.05) better++;
+                CompareRow r = diffRows[i];
+                diffs[i] = r.DiffPips.Value;
+                masterTotal += r.MasterPips.Value; slaveTotal += r.SlavePips.Value;
+                cumM[i] = Math.Round(masterTotal, 2); cumS[i] = Math.Round(slaveTotal, 2);
+                if (diffs[i] < -0.05) worse++; else if (diffs[i] > 0.05) better++;
                 notesD[i] = r.At.ToString("MM/dd HH:mm:ss") + "  " + r.Symbol + " " + SideJp(r.Slave.Side.ToUpperInvariant())
                           + "\n建値差 " + Pips(r.OpenPips.Value) + "／決済差 " + Pips(r.ClosePips.Value) + " pips";
             }
-            string toN = dps.Count > 0 ? dps[0].At.ToString("MM/dd HH:mm") : "";
-            string toM = dps.Count > 0 ? dps[dps.Count - 1].At.ToString("MM/dd HH:mm") : "";
+            string xLeft = diffRows.Count > 0 ? diffRows[0].At.ToString("MM/dd HH:mm") : "";
+            string xRight = diffRows.Count > 0 ? diffRows[diffRows.Count - 1].At.ToString("MM/dd HH:mm") : "";
 
-            _chDiff.Series = new List<ChartSeries> { new ChartSeries { Name = "差", Y = names } };
+            _chDiff.Series = new List<ChartSeries> { new ChartSeries { Name = "差", Y = diffs } };
             _chDiff.PointLabels = notesD;
-            _chDiff.XLeft = toN; _chDiff.XRight = toM;
-            _chDiff.Notes = dps.Count == 0 ? new List<string>()
-                : new List<string> { "合計 " + Pips(sumDiff) + " pips　1取引あたり " + Pips(sumDiff / dps.Count) + " pips",
-                                     "スレーブ不利 " + worse + " 件・同じ " + (dps.Count - worse - better) + " 件・有利 " + better + " 件" };
+            _chDiff.XLeft = xLeft; _chDiff.XRight = xRight;
+            _chDiff.Notes = diffRows.Count == 0 ? new List<string>()
+                : new List<string> { "合計 " + Pips(sumDiff) + " pips　1取引あたり " + Pips(sumDiff / diffRows.Count) + " pips",
+                                     "スレーブ不利 " + worse + " 件・同じ " + (diffRows.Count - worse - better) + " 件・有利 " + better + " 件" };
             _chDiff.Set();
 
             _chCum.Series = new List<ChartSeries> {
                 new ChartSeries { Name = "マスター", Brush = LevelBrush["info"], Y = cumM },
                 new ChartSeries { Name = "スレーブ", Brush = LevelBrush["warn"], Y = cumS }
             };
-            _chCum.PointLabels = notesD; _chCum.XLeft = toN; _chCum.XRight = toM;
-            _chCum.Notes = dps.Count == 0 ? new List<string>()
-                : new List<string> { "マスター " + Pips(mm) + " → スレーブ " + Pips(ss) + " pips", "開き " + Pips(ss - mm) + " pips（" + dps.Count + " 取引）" };
+            _chCum.PointLabels = notesD; _chCum.XLeft = xLeft; _chCum.XRight = xRight;
+            _chCum.Notes = diffRows.Count == 0 ? new List<string>()
+                : new List<string> { "マスター " + Pips(masterTotal) + " → スレーブ " + Pips(slaveTotal) + " pips", "開き " + Pips(slaveTotal - masterTotal) + " pips（" + diffRows.Count + " 取引）" };
             _chCum.Set();
 
             FillDelayChart(_chOpenDelay, openDelays);

@@ -124,8 +124,8 @@ namespace CopyTradeMonitor
             {
                 var si = sl.Info;
                 if (si == null || si.Deinit) continue;
-                ShmView mm = null;
-                foreach (var x in s.Shm) if (x.Account == si.MasterAccount) mm = x;
+                ShmView master = null;
+                foreach (var x in s.Shm) if (x.Account == si.MasterAccount) master = x;
                 var linkable = Linkable(si);
                 foreach (var sp in si.Positions)
                 {
@@ -138,12 +138,12 @@ namespace CopyTradeMonitor
                         // 照合できない対話なのに「対応表になし」と言うと、原因を取り違える
                         r.State = "対応不明";
                     }
-                    else if (mm == null)
+                    else if (master == null)
                     {
                         r.State = "マスター未監視";
                         r.Note = "マスター " + si.MasterAccount + " の共有メモリが見えません";
                     }
-                    else if (mm.State != "ok" && mm.State != "stale")
+                    else if (master.State != "ok" && master.State != "stale")
                     {
                         r.State = "マスター停止中";
                         r.StateBrush = WarnTextBrush;
