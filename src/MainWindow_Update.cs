@@ -272,8 +272,7 @@ namespace CopyTradeMonitor
             if (Content is FrameworkElement root)
                 root.LayoutTransform = Math.Abs(scale - 1.0) < 0.001 ? null : new ScaleTransform(scale, scale);
             _fontLabel.Text = (int)Math.Round(scale * 100) + "%";
-            var sc = scale;
-            _mon.UpdateConfig(c => c.ui_font_scale = sc);
+            _mon.UpdateConfig(c => c.ui_font_scale = scale);
         }
 
         /// <summary>前回の表示（窓の大きさ・直近のタブ・文字の大きさ）を反映</summary>
