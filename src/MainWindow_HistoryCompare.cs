@@ -73,7 +73,7 @@ namespace CopyTradeMonitor
                             Dispatcher.BeginInvoke(new Action(() =>
                             {
                                 _histLoading = false;
-                                if (_tabs.SelectedItem != (object)_tabCopyHistory || _hiddenReleased) return;
+                                if (_tabs.SelectedItem != _tabCopyHistory || _hiddenReleased) return;
                                 _histOld = old ?? new List<TradeRecord>();   // 読めなかったときは無しとして出し、読み直しを繰り返さない
                                 _histOldPeriod = want;
                                 _histOldDay = DateTime.Today;
@@ -231,7 +231,7 @@ namespace CopyTradeMonitor
         private void ReleaseTabData(bool includeCurrent)
         {
             object current = _tabs.SelectedItem;
-            if (includeCurrent || current != (object)_tabCopyHistory)
+            if (includeCurrent || current != _tabCopyHistory)
             {
                 if (_histGrid.ItemsSource != null || _histOld != null || _histAll.Count > 0)
                 {
@@ -244,7 +244,7 @@ namespace CopyTradeMonitor
                     _histPeriodShown = -1;
                 }
             }
-            if (includeCurrent || current != (object)_tabCompare)
+            if (includeCurrent || current != _tabCompare)
             {
                 if (!_cmpLoading && (_cmpRes != null || _cmpGrid.ItemsSource != null))
                 {

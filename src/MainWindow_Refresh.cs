@@ -185,7 +185,7 @@ namespace CopyTradeMonitor
             _warnText.Text = string.Join("\n", warnings);
 
             object tab = _tabs.SelectedItem;
-            if (tab == (object)_tabStatus)
+            if (tab == _tabStatus)
             {
                 int no = 0;
                 List<AccountRow> masterRows = new List<AccountRow>();
@@ -353,7 +353,7 @@ namespace CopyTradeMonitor
                     + (snap.PrevRun.Length > 0 ? "\u3000\u3000" + snap.PrevRun : "");
                 _sysLine.Foreground = discordFailing ? LevelBrush["critical"] : InkBrush;
             }
-            else if (tab == (object)_tabPairs)
+            else if (tab == _tabPairs)
             {
                 List<PairRow> pairs = BuildPairRows(snap);
                 _pairTabSummary.Text = PairSummary(pairs) + "\u3000\u3000左：マスターのポジション\u3000右：それをコピーしたスレーブのポジション";
@@ -378,16 +378,16 @@ namespace CopyTradeMonitor
                         Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() => sv.ScrollToVerticalOffset(off)));
                 }
             }
-            else if (tab == (object)_tabCopyHistory)
+            else if (tab == _tabCopyHistory)
             {
                 ShowCopyHistory();
             }
-            else if (tab == (object)_tabCompare)
+            else if (tab == _tabCompare)
             {
                 if (!_cmpLoaded)
                     LoadCompare();
             }
-            else if (tab == (object)_tabEvents)
+            else if (tab == _tabEvents)
             {
                 ShowEvents(snap);
             }
