@@ -90,7 +90,7 @@ namespace CopyTradeMonitor
             return string.IsNullOrEmpty(nick) ? account : nick + "（" + account + "）";
         }
 
-        // ==================== タブ2: マスター／スレーブ1対1 ====================
+        // ==================== タブ: マスター／スレーブ1対1 ====================
         // 左にマスターのポジション、右に対応するスレーブのポジション。
         private UIElement BuildPairsTab()
         {
