@@ -275,8 +275,8 @@ namespace CopyTradeMonitor
                     LastSaveError = "";
                     return true;
                 }
-                // 壊れた設定の原本をまだ退避できていなかったら、ここで退避してから上書きする
-                if (_backupPending) { try { File.Copy(Path, BackupName(), true); _backupPending = false; } catch (Exception) { } }
+                // 壊れた設定の原本をまだ退避できていなかったら、ここで退避してから上書きする（退避できなければ上書きしない）
+                if (_backupPending) { File.Copy(Path, BackupName(), true); _backupPending = false; }
                 try
                 {
                     // .bak は作らない

@@ -145,6 +145,23 @@ namespace CopyTradeMonitor.Tests
                 eng.Start();
                 Assert.Equal(Level.Warn, eng.WaitFor("config-load").Level);
             }
+
+            // 原本を退避できないあいだは、読めない原本を上書きしない
+            Engine.Reset();
+            File.WriteAllText(AppConfig.Path, "{\"accounts\":[");
+            var blocks = new List<string>();
+            for (int i = 0; i < 10; i++) blocks.Add(AppConfig.Path + ".broken-" + DateTime.Now.AddSeconds(i).ToString("yyyyMMdd_HHmmss"));
+            AppConfig cfg;
+            try
+            {
+                foreach (string b in blocks) Directory.CreateDirectory(Path.Combine(b, "config.json"));
+                cfg = AppConfig.Load();
+                Assert.False(cfg.Save());
+            }
+            finally { foreach (string b in blocks) Directory.Delete(b, true); }
+            Assert.Equal("{\"accounts\":[", File.ReadAllText(AppConfig.Path));
+            Assert.True(cfg.Save());
+            Assert.Equal("{\"accounts\":[", File.ReadAllText(Assert.Single(Directory.GetFiles(AppConfig.Dir, "config.json.broken-*"))));
         }
 
         [Fact]
