@@ -114,7 +114,7 @@ namespace CopyTradeMonitor
             int i = s.IndexOf('-');
             if (i > 0) s = s.Substring(0, i);
             int j = s.IndexOf(' ');
-            if (j > 0) s = s.Substring(0, j);
+            if (i <= 0 && j > 0) s = s.Substring(0, j); // 「-」で区切れないときだけ最初の語
             return s.Trim();
         }
 

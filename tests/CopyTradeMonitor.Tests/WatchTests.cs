@@ -170,6 +170,7 @@ namespace CopyTradeMonitor.Tests
                 ea.Text = t => Engine.SlaveText("6204", "5204", t, "0,正常", 0, Cnt0);
                 using (var eng = new Engine("{\"slave_accounts\":[\"6204_11\"]," + Fast + "}").Start())
                 {
+                    eng.Windows.Add(new MtWindow { Login = "6204", Title = "6204 - IC Markets-Live 202: Demo Account - Hedge - MetaTrader 5" });
                     eng.Until(() => eng.Mon.GetSnapshot().Slaves.Exists(s => s.State == "ok"));
                     ea.Text = t => Engine.SlaveText("6204", "5204", t, "0,正常", 0, "0,0,1,0,0,0,0", "SKIP,スプレッドが広いので見送り");
                     Assert.Contains("スプレッドが広いので見送り", eng.WaitFor("slave-skip-" + Engine.SlaveName("6204")).Text);
@@ -181,6 +182,7 @@ namespace CopyTradeMonitor.Tests
                     MonEvent cause = eng.WaitFor("cause-money-");
                     Assert.Equal(Level.Critical, cause.Level);
                     Assert.Contains("口座 6204 magic 11", cause.Title);
+                    Assert.Contains("IC Markets", cause.Title);
                 }
             }
         }
