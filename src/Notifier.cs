@@ -703,6 +703,7 @@ namespace CopyTradeMonitor
                     r.RetryAfter = Math.Min(wait, 120); // 最長 120 秒
                 }
                 r.Text = "NG: " + (resp != null ? ((int)resp.StatusCode).ToString() + " " : "") + wex.Message;
+                if (resp != null) resp.Close(); // エラーの答えも閉じて、接続を返す
                 return r;
             }
             catch (Exception e)
