@@ -442,7 +442,7 @@ namespace CopyTradeMonitor
                     colors.Add(r.StateBrush);
                 }
             MonEvent recent = null;
-            foreach (var e in s.Events) if (e.Level != Level.Ok) { recent = e; break; }
+            foreach (var e in s.Events) if (e.Level != Level.Info) { recent = e; break; }
             if (recent != null && recent.At > s.AckAt && recent.Level != Level.Ok && items.Count == 0)
             {
                 items.Add(new[] { recent.AtText + " " + recent.Title + (string.IsNullOrEmpty(recent.Text) ? "" : "\u3000" + recent.Text), recent.Advice });
